@@ -1,0 +1,23 @@
+namespace CalraRix.Keen.Desktop;
+
+/// <summary>
+/// What the person did when Keen asked about a |changed_on_disk| file.
+/// </summary>
+public enum ChangedFileAnswer
+{
+    /// <summary>
+    /// Nothing was written. The file stays as it is on disk, and Keen's copy stays as the
+    /// person left it.
+    /// </summary>
+    Cancel,
+
+    /// <summary>
+    /// Write the file, overwriting what is there. Only |ipc-12| may choose this.
+    /// </summary>
+    Replace,
+
+    /// <summary>
+    /// Write the file under a new name, leaving the one on disk alone.
+    /// </summary>
+    SaveCopy,
+}

@@ -1,0 +1,17 @@
+namespace CalraRix.Keen.Desktop;
+
+/// <summary>
+/// The two formats a page can be turned into (|convert-2|).
+/// </summary>
+public enum PageImageFormat
+{
+    /// <summary>
+    /// Portable Network Graphics. Lossless.
+    /// </summary>
+    Png,
+
+    /// <summary>
+    /// Joint Photographic Experts Group. Smaller, and lossy.
+    /// </summary>
+    Jpeg,
+}
