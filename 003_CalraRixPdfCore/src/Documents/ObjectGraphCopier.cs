@@ -103,7 +103,7 @@ internal sealed class ObjectGraphCopier
 
     private PdfObject CopyInline(PdfObject value) => value switch
     {
-        PdfReference r => Translate(r) ?? PdfNull.Instance,
+        PdfReference r => (PdfObject?)Translate(r) ?? PdfNull.Instance,
         PdfStream stream => new PdfStream(CopyEntries(stream, new PdfDictionary()), stream.RawData),
         PdfDictionary dict => CopyEntries(dict, new PdfDictionary()),
         PdfArray array => CopyItems(array),

@@ -163,7 +163,7 @@ internal sealed class DecodeBudget
     /// every 4096 of them.
     /// </para>
     /// </summary>
-    public void ChargeObjects(long count)
+    public void ChargeObjects(long count = 1)
     {
         // The masked total is below count only when this add crossed a multiple of 4096. For
         // example, 4090 plus 10 gives 4100, and 4100 & 4095 = 4, which is below 10.
@@ -204,7 +204,7 @@ internal sealed class DecodeBudget
     }
 
     /// <summary>The error for a cross-reference index that lists too many objects.</summary>
-    public PdfTooLargeException TooManyXrefEntries() => new(TooLargeKind.XrefEntries, MaxXrefEntries, FileSize,
+    public PdfTooLargeException TooManyXrefEntries() => new(TooLargeKind.Index, MaxXrefEntries, FileSize,
         FormattableString.Invariant($"its index lists more than {MaxXrefEntries:N0} objects, the most Keen will read from a file of {Size(FileSize)}"));
 
     /// <summary>

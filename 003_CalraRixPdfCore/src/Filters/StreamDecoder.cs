@@ -25,7 +25,7 @@ internal static class StreamDecoder
         {
             // With no filter the raw bytes are the stream's output, so their length is charged as
             // the object's own size.
-            budget.Charge(data.Length, objectCounted: true);
+            budget.Charge(data.Length, keep: true);
             return;
         }
 
@@ -38,7 +38,7 @@ internal static class StreamDecoder
             bool last = i == filters.Count - 1;
             // Intermediates are kept only so the next stage can inflate them; the last stage is
             // counted and then dropped.
-            InflateSink sink = new(budget.StreamLimit(keep: true), budget, keep: !last, keepHead: true,
+            InflateSink sink = new(budget.StreamLimit(keep: true), budget, keep: !last, chargeAsKept: true,
                 () => budget.StreamTooLarge(keep: true)) { CountsObjects = last };
             FlateFilter.Decode(data, sink);
             if (!last)
@@ -67,7 +67,7 @@ internal static class StreamDecoder
             // A counting pass still keeps every intermediate, because the next Flate stage needs
             // those bytes as its input.
             bool forward = keep || !last;
-            InflateSink sink = new(budget.StreamLimit(keep), budget, keep: forward, keepHead: keep,
+            InflateSink sink = new(budget.StreamLimit(keep), budget, keep: forward, chargeAsKept: keep,
                 () => budget.StreamTooLarge(keep));
             FlateFilter.Decode(data, sink);
             var (predictor, colors, bits, columns) = PredictorOf(parameters[i]);

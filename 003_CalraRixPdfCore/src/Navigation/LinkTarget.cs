@@ -19,3 +19,7 @@ public sealed record WebTarget(string Uri) : LinkTarget;
 /// <summary>A step through the viewer's history</summary>
 /// <param name="Step">The step to take.</param>
 public sealed record StepTarget(PageStep Step) : LinkTarget;
+
+/// <summary>A link Keen does not follow, such as a script or another file</summary>
+/// <param name="Reason">Why it is not followed, in words for the reader.</param>
+public sealed record UnfollowedTarget(string Reason) : LinkTarget;

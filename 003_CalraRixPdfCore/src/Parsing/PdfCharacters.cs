@@ -9,6 +9,9 @@ internal static class PdfCharacters
     public const byte FormFeed = 0x0C;
     public const byte CarriageReturn = 0x0D;
     public const byte Space = 0x20;
+    public const byte Backspace = 0x08;
+    public const byte CommentStart = (byte)'%';
+    public const byte LiteralStringEscape = (byte)'\\';
 
     /// <summary>Whitespace: NUL, HT, LF, FF, CR, SP [PDF32000-1:2008 7.2.2, Table 1].</summary>
     public static bool IsWhitespace(byte b) => b is Nul or Tab or LineFeed or FormFeed or CarriageReturn or Space;

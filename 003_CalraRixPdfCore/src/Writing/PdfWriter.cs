@@ -47,15 +47,14 @@ public sealed class PdfWriter
         if (protect && document.Protection is { } protection)
         {
             // Only the copy being written is encrypted; the document keeps its plain objects.
-            objects = DocumentEncryptor.Encrypted(objects, protection.Handler, protection.EncryptMetadata);
+            var encrypted = DocumentEncryptor.Encrypted(objects, protection.Handler, protection.EncryptMetadata);
 
             // An /Encrypt dictionary is the only thing in the file that must not itself be encrypted, and it
             // is added only for the save.
-            encryptNumber = objects.Count == 0 ? 1 : objects.Keys.Max() + 1;
+            encryptNumber = encrypted.Count == 0 ? 1 : encrypted.Keys.Max() + 1;
             // Sorted so that objects, and so their offsets, are written in number order.
-            var sorted = new SortedDictionary<int, PdfIndirectObject>(objects);
-            sorted[encryptNumber] = new PdfIndirectObject(encryptNumber, 0, protection.Dictionary);
-            objects = sorted;
+            encrypted[encryptNumber] = new PdfIndirectObject(encryptNumber, 0, protection.Dictionary);
+            objects = encrypted;
         }
 
         var offsets = new SortedDictionary<int, long>();
