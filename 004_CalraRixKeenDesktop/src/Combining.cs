@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CalraRix.Pdf.Core;
+using CalraRix.Pdf.Core.Cos;
 using CalraRix.Pdf.Core.Documents;
 using CalraRix.Pdf.Core.Editing;
-using CalraRix.Pdf.Core.Objects;
-using CalraRix.Pdf.Core.Signatures;
+using CalraRix.Pdf.Core.Forms;
 using CalraRix.Pdf.Core.Writing;
 using CalraRix.Pdf.Rendering;
 
@@ -34,35 +34,34 @@ public static class Combining
         PdfDocument document;
         try
         {
-            // Parses from both the byte array and a stream over the same bytes.
-            document = new PdfFileParser().Parse(pdf, new MemoryStream(pdf));
+            // Opens with the password when one is given; a file that needs none opens without it.
+            document = PdfDocument.Load(pdf, password);
             document.SubtypeOverride = FileBytes.ReadSubtypeOverride();
         }
         catch (Exception ex) { message = ex.Message; return CombineOpen.Refused; }
 
-        // A root object that is free in the object list means no usable document, even though
-        // parsing threw nothing.
-        if (document.List.IsFree(document.Root))
+        // A root that is not a dictionary means no usable document, even though parsing threw
+        // nothing.
+        if (document.Resolve(document.Root) is not PdfDictionary)
         {
             message = "it could not be read as a PDF.";
             return CombineOpen.Refused;
         }
+        // Still locked after loading: no password was given, or a wrong one. NeedsPassword rather
+        // than Refused, so the caller can keep asking.
         if (document.IsEncrypted)
-        {
-            if (password is null)
-                return CombineOpen.NeedsPassword;
-            string? wrong = Keen.RefuseIfCannotOpen(pdf, password);
-            // A wrong password reports NeedsPassword again rather than Refused, so the caller can
-            // keep asking.
-            if (wrong is not null)
-                return CombineOpen.NeedsPassword;
-            document.Unlock(password);
-        }
+            return CombineOpen.NeedsPassword;
         // Merging and editing respect what the file's own permissions were written to allow; combining is neither editing nor assembling it, so it does not ask, but it is said.
-        bool protectedFile = document.IsEncrypted && !(document.Permissions?.Assembly ?? true);
+        bool protectedFile = document.WasDecrypted && !(document.Permissions?.Assembly ?? true);
+        // Only the open document is asked to report it: it is refused, and the dialog takes files instead.
+        if (reportProtected && protectedFile)
+        {
+            message = "whoever made it set it so its pages cannot be put into another document";
+            return CombineOpen.Refused;
+        }
         // The page and signature counts are read once, here, so the list never re-reads the file.
-        entry = new CombineEntry(name, document, PdfPages.Count(document), openedWithPassword: password is not null, isProtected: protectedFile,
-            signatures: PdfSignatures.ReadAll(document).Count, isOpenDocument: false);
+        entry = new CombineEntry(name, document, document.PageCount, openedWithPassword: password is not null, isProtected: protectedFile,
+            signatures: FormReader.Read(document).Fields.Count(f => f.Kind == FieldKind.Signature), isOpenDocument: reportProtected);
         return CombineOpen.Added;
     }
 }

@@ -92,7 +92,7 @@ internal static class ExportImagesDialog
         // The scope is read in order: selected, then all, then the current page as what remains.
         export.Click += (_, _) =>
         {
-            var scope = selected.IsChecked == true ? ExportScope.Selected
+            var scope = selected.IsChecked == true ? ExportScope.SelectedPages
                 : all.IsChecked == true ? ExportScope.AllPages
                 : ExportScope.CurrentPage;
             request = new ExportRequest(scope, jpeg.IsChecked == true ? PageImageFormat.Jpeg : PageImageFormat.Png, Scale());

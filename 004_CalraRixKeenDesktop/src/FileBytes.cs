@@ -33,4 +33,10 @@ internal static class FileBytes
         var read = stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
         return read == bytes.Length ? bytes : [.. bytes[..read]];
     }
+
+    /// <summary>
+    /// The subtype a combined part is given in place of its own; none is ever chosen, so the
+    /// document keeps what it has.
+    /// </summary>
+    public static string? ReadSubtypeOverride() => null;
 }

@@ -58,7 +58,7 @@ internal static class UpdateCheckDialog
         // set later.
         download.Click += async (_, _) => await Open(dialog, downloadUrl);
         notes.Click += async (_, _) => await Open(dialog, notesUrl);
-        website.Click += async (_, _) => await Open(dialog, UpdateCheck.WebsiteAddress);
+        website.Click += async (_, _) => await Open(dialog, AboutDialog.Site);
         close.Click += (_, _) => dialog.Close();
 
         CancellationTokenSource stop = new();
