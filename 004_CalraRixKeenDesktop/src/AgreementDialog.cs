@@ -58,7 +58,7 @@ internal static class AgreementDialog
     /// <paramref name="record"/> runs on the click, before the window closes; if it fails, the
     /// error is shown and the user may try again or decline.
     /// </remarks>
-    public static Task<bool> AskAsync(Action record, string text,
+    public static Task<bool> AskAsync(Action record, string? text,
         Action<Body>? shown = null)
     {
         // Asked with a null text, the dialog has no Agree button, so only Decline or closing the

@@ -84,7 +84,7 @@ public sealed class DialogTitleBar: Border
         title.Bind(TextBlock.TextProperty, this.GetObservable(TitleProperty));
         // Not focusable, so keyboard focus stays inside the dialog's content when the button is
         // clicked.
-        Button close = new() { Classes = { "dialogClose" }, Content = new Svg(new Uri("avares://Keen/Assets")) { Path = "/Assets/close.svg", Width = 10, Height = 10 }, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), Focusable = false };
+        Button close = new() { Classes = { "dialogClose" }, Content = new Avalonia.Svg.Skia.Svg(new Uri("avares://Keen/Assets")) { Path = "/Assets/close.svg", Width = 10, Height = 10 }, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), Focusable = false };
         CloseButton = close;
         ToolTip.SetTip(CloseButton, "Close");
         AutomationProperties.SetName(CloseButton, "Close");

@@ -112,16 +112,12 @@ public partial class MainWindow : Window
     {
         // SearchOptions is copied by value here, so _searchOptions changes only through
         // SetSearchOptions, which also runs the search again.
-        var options = _searchOptions;
-        options.MatchCase = !_searchOptions.MatchCase;
-        SetSearchOptions(options);
+        SetSearchOptions(_searchOptions with { MatchCase = !_searchOptions.MatchCase });
     }
 
     private void OnWholeWord(object? sender, RoutedEventArgs e)
     {
-        var options = _searchOptions;
-        options.WholeWord = !_searchOptions.WholeWord;
-        SetSearchOptions(options);
+        SetSearchOptions(_searchOptions with { WholeWord = !_searchOptions.WholeWord });
     }
 
     /// <summary>Changing a rule is itself a choice about the search, so it is
@@ -160,7 +156,7 @@ public partial class MainWindow : Window
         {
             // The timer is stopped on its first tick, so each pause offers suggestions only once.
             timer.Stop();
-            OfferSuggestions();
+            UpdateSuggestions();
         };
         return timer;
     }
@@ -368,8 +364,8 @@ public partial class MainWindow : Window
         // that is present but refused explains itself.
         if (View.DocumentBytes is { } openBytes
             && View.PageCount > 0
-            && Combining.TryOpen(openBytes, View.BaseName(), View.Password, permitted: true, out current, out var problem)
-                is not Combining.Opened.Ready)
+            && Combining.TryOpen(openBytes, View.BaseName(), View.Password, reportProtected: true, out current, out var problem)
+                is not CombineOpen.Added)
         {
             View.Status = $"This document cannot be combined: {problem ?? "Keen cannot read it"}. Add the files to combine.";
         }

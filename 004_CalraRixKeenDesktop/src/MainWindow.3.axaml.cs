@@ -358,6 +358,7 @@ public partial class MainWindow : Window
         // Word suggestions under the search field.
         SearchSuggestions = Named(scope, "SearchSuggestions", new ListBox
         {
+            ItemTemplate = SuggestionTemplate,
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             MaxHeight = 240,
@@ -438,7 +439,11 @@ public partial class MainWindow : Window
         ToolTip.SetTip(TabListButton, "All open documents");
         AutomationProperties.SetName(TabListButton, "All open documents");
 
-        TabsList = Named(scope, "TabsList", new ItemsControl());
+        TabsList = Named(scope, "TabsList", new ItemsControl
+        {
+            ItemsPanel = HorizontalItemsPanel,
+            ItemTemplate = DocTabTemplate(),
+        });
         AutomationProperties.SetName(TabsList, "Open documents");
 
         TabScroll = Named(scope, "TabScroll", new ScrollViewer

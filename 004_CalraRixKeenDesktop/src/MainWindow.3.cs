@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -187,5 +188,58 @@ namespace CalraRix.Keen.Desktop
 
         private static readonly FuncTemplate<Panel?> HorizontalItemsPanel =
             new(() => new StackPanel { Orientation = Orientation.Horizontal });
+
+        /// <summary>
+        /// One document's chip in the tab strip: a line along its top, its name, a dot while it has
+        /// unsaved changes and a button that closes it. A press brings it forward, a middle click
+        /// closes it, and its tooltip is the full path.
+        /// </summary>
+        private FuncDataTemplate<DocumentTab> DocTabTemplate() => new((_, _) =>
+        {
+            var accent = new Border();
+            accent.Classes.Add("tabaccent");
+            DockPanel.SetDock(accent, Dock.Top);
+
+            var title = new TextBlock
+            {
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                MaxWidth = 220,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            title.Classes.Add("doctab");
+            title.Bind(TextBlock.TextProperty, new Binding(nameof(DocumentTab.Title)));
+
+            var unsaved = new Avalonia.Controls.Shapes.Ellipse { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center };
+            unsaved.Classes.Add("unsaved");
+            unsaved.Bind(IsVisibleProperty, new Binding(nameof(DocumentTab.IsDirty)));
+
+            var close = new Button { Content = AssetIcon("/Assets/close.svg", 10) };
+            close.Classes.Add("tabclose");
+            AutomationProperties.SetName(close, "Close tab");
+            ToolTip.SetTip(close, "Close (Ctrl+W)");
+            close.Click += OnTabCloseClicked;
+
+            var row = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 6,
+                Margin = new Thickness(11, 2, 5, 4),
+            };
+            row.Children.Add(title);
+            row.Children.Add(unsaved);
+            row.Children.Add(close);
+
+            var body = new DockPanel();
+            body.Children.Add(accent);
+            body.Children.Add(row);
+
+            var chip = new Border { Child = body };
+            chip.Classes.Add("doctab");
+            chip.BindClass("current", new Binding(nameof(DocumentTab.IsCurrent)), null!);
+            chip.Bind(ToolTip.TipProperty, new Binding(nameof(DocumentTab.Tip)));
+            chip.PointerPressed += OnTabPressed;
+            chip.PointerReleased += OnTabReleased;
+            return chip;
+        });
     }
 }

@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         // given, and a later call to OpenAll queues behind the files still opening rather than
         // running beside them.
         foreach (var path in files)
-            _opening = Open(_opening, path, refused);
+            _opening = OpenAfterAsync(_opening, path, refused);
         // Awaiting the end of the chain waits for every earlier open too, including any left
         // running by a previous call, before the refused files are named.
         await _opening;

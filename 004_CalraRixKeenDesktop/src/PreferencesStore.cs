@@ -19,7 +19,7 @@ internal static class PreferencesStore
     /// <summary>The preferences file, or null without a settings folder.</summary>
     private static string? FilePath => SettingsFolder.File("preferences.json");
 
-    /// <summary>The tool to start with. Starred is what the file holds for none.</summary>
+    /// <summary>The tool to start with. Select is what the file holds for none.</summary>
     public static PointerTool LoadTool() => PointerTools.Parse(Load(FilePath).Tool);
 
     /// <summary>
