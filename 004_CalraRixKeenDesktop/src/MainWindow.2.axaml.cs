@@ -234,6 +234,13 @@ public partial class MainWindow : Window
         SearchBox.SelectAll();
     }
 
+    /// <summary>
+    /// The key this window gives a page action, as a menu shows it beside the action; null when
+    /// the action has none. None of the page menu's actions (rotate, duplicate, extract) has a key
+    /// of the window's.
+    /// </summary>
+    internal string? KeyTextFor(string action) => null;
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         // The base handler and focused controls get the key first. Anything they already handled

@@ -35,6 +35,12 @@ public static class MarkColours
     };
 
     /// <summary>
+    /// Every swatch name once, in the order the colour menus list them: the highlight swatches,
+    /// then the line swatches the highlights do not name.
+    /// </summary>
+    public static string[] Names { get; } = Highlights.Concat(Lines).Select(c => c.Name).Distinct().ToArray();
+
+    /// <summary>
     /// Case is ignored, so "yellow" matches Yellow; an unknown or unmatched name gives the first
     /// swatch, and an empty set throws.
     /// </summary>
