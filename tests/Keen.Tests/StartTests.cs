@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -16,7 +17,9 @@ namespace Keen.Tests;
 /// </summary>
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp()
+    /// <summary>Before any test reads a setting: the user's folders are a fresh one.</summary>
+    [ModuleInitializer]
+    internal static void InFreshHome()
     {
         var home = Directory.CreateTempSubdirectory("keen-tests-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
@@ -24,7 +27,10 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", home);
         SettingsFolder.RootForTests = home;
+    }
 
+    public static AppBuilder BuildAvaloniaApp()
+    {
         var agreement = SettingsFolder.File("agreement.json")!;
         Directory.CreateDirectory(Path.GetDirectoryName(agreement)!);
         File.WriteAllText(agreement, JsonSerializer.Serialize(new { Version = Agreement.Version, When = DateTimeOffset.Now }));
