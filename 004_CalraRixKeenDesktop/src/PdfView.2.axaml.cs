@@ -1,7 +1,11 @@
 using CalraRix.Pdf.Core;
 using CalraRix.Pdf.Core.Editing;
 using CalraRix.Pdf.Rendering;
+using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using System.Collections.Generic;
 
@@ -71,14 +75,48 @@ public partial class PdfView : UserControl
     /// Enabled is held next to the Button so the menu state can be compared or restored without
     /// reading it back from the control.
     /// </summary>
-    internal sealed record PageMenuButton(string Name, bool Enabled, Button Button);
+    internal sealed record PageMenuButton(string Name, bool Enabled, Button Button)
+    {
+        /// <summary>
+        /// A button of the page menu: the icon, the label and, muted after it, the key that does the same; disabled
+        /// where the pages cannot take the action.
+        /// </summary>
+        public static PageMenuButton Make(string label, string iconPath, string shortcutText, bool enabled,
+            EventHandler<RoutedEventArgs> click)
+        {
+            var shortcut = new TextBlock { Text = shortcutText, VerticalAlignment = VerticalAlignment.Center };
+            shortcut.Bind(TextBlock.ForegroundProperty, shortcut.GetResourceObservable("InkMuted"));
+            var button = new Button
+            {
+                Classes = { "flat" },
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
+                Padding = new Thickness(8, 5),
+                IsEnabled = enabled,
+                [AutomationProperties.NameProperty] = label,
+                Content = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 8,
+                    Children =
+                    {
+                        MakeIcon(iconPath, 16),
+                        new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center },
+                        shortcut,
+                    },
+                },
+            };
+            button.Click += click;
+            return new PageMenuButton(label, enabled, button);
+        }
+    }
 
     /// <summary>
     /// Which page operations a session has to offer. Named rather than bare: a document can be editable yet be
     /// prevented from inserting one - an opaque decoration page has no content stream to insert into - and a couple of
     /// positional tests getting swapped here would surface as a silent wrong document at stage time, never a compile.
     /// </summary>
-    public readonly record struct PageActions(
+    public readonly partial record struct PageActions(
         bool Rotate,
         bool Delete,
         bool Duplicate,

@@ -671,7 +671,7 @@ public partial class PdfView : UserControl
         FillThumbnails(_pages.ReplaceAll(items));
         ApplyThumbSizes();
         FitZoomToViewport();
-        ApplyZoom(retain: false, settle: false);
+        ApplyZoom(forceRender: false);
         _renderer.QueueThumbnails(_pages);
 
         // Kept pages that were already on screen are redrawn for the edit just

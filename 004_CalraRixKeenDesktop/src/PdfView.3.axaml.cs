@@ -69,7 +69,7 @@ public partial class PdfView : UserControl
 			};
 			number.Classes.Add("pagenum");
 			number.BindClass("current", new Binding("IsCurrent"), null);
-			number.Bind(TextBlock.TextProperty, new Binding("PageLabel"));
+			number.Bind(TextBlock.TextProperty, new Binding("PageNumber"));
 			tab.Child = number;
 
 			return root;
@@ -88,7 +88,7 @@ public partial class PdfView : UserControl
 			{
 				FontSize = 10
 			};
-			location.Bind(TextBlock.TextProperty, new Binding("Location"));
+			location.Bind(TextBlock.TextProperty, new Binding("PageNumber"));
 			location.Bind(TextBlock.ForegroundProperty, location.GetResourceObservable("InkMuted"));
 			root.Children.Add(location);
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Avalonia;
 using CalraRix.Pdf.Core.Editing;
-using CalraRix.Pdf.Core.Text;
 using CalraRix.Pdf.Viewer;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
@@ -79,7 +78,7 @@ namespace CalraRix.Keen.Desktop;
 
         /// <summary>
         /// Tries the save, then offers a way out that depends on the refusal. ChangedOnDisk and
-        /// NotAtSavedPlace ask whether to replace or to save a copy. Elsewhere asks for a new place
+        /// MissingOnDisk ask whether to replace or to save a copy. Elsewhere asks for a new place
         /// and saves there unchecked. None gives up silently. Any other refusal first asks whether
         /// to save a copy at all.
         /// </summary>
@@ -87,7 +86,7 @@ namespace CalraRix.Keen.Desktop;
         {
             var (saved, refusal) = await Save(path);
             if (saved) return true;
-            if (refusal is SaveRefusal.ChangedOnDisk or SaveRefusal.NotAtSavedPlace)
+            if (refusal is SaveRefusal.ChangedOnDisk or SaveRefusal.MissingOnDisk)
             {
                 var answer = refusal == SaveRefusal.ChangedOnDisk
                     ? await SaveRefusedDialog.AskAboutChange(Owner, Path.GetFileName(path))
@@ -461,8 +460,8 @@ namespace CalraRix.Keen.Desktop;
                 // double.MaxValue is meant to reach the bottom. This assumes SetScrollY clamps it
                 // to the scroll extent.
                 case Key.End: SetScrollY(double.MaxValue); return true;
-                case Key.Add or Key.OemPlus when ctrl: _zoom.StepIn(); ApplyZoom(keepThumbnailWidths: true, scaleCurrentView: true); return true;
-                case Key.Subtract or Key.OemMinus when ctrl: _zoom.StepOut(); ApplyZoom(keepThumbnailWidths: true, scaleCurrentView: true); return true;
+                case Key.Add or Key.OemPlus when ctrl: _zoom.StepIn(); ApplyZoom(forceRender: true); return true;
+                case Key.Subtract or Key.OemMinus when ctrl: _zoom.StepOut(); ApplyZoom(forceRender: true); return true;
                 case Key.D0 when ctrl: SetZoomMode(ZoomMode.FitWidth); return true;
                 default: return false;
             }

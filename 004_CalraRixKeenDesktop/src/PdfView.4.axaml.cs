@@ -11,8 +11,6 @@ using Avalonia.Platform.Storage;
 using CalraRix.Pdf.Core;
 using CalraRix.Pdf.Rendering;
 using CalraRix.Pdf.Viewer;
-using Keen.Infrastructure;
-using KeenCore.Navigation;
 
 namespace CalraRix.Keen.Desktop;
 
@@ -33,8 +31,8 @@ public partial class PdfView : UserControl
 
         caption.Bind(TextBlock.TextProperty, new Binding("Title"));
         caption.Bind(Visual.OpacityProperty, new Binding("Opacity"));
-        caption.Bind(TextBlock.FontWeightProperty, new Binding("FontWeight"));
-        caption.Bind(TextBlock.FontStyleProperty, new Binding("FontStyle"));
+        caption.Bind(TextBlock.FontWeightProperty, new Binding("Weight"));
+        caption.Bind(TextBlock.FontStyleProperty, new Binding("Style"));
         // The theme resource is observed rather than read once, so the caption recolours when the
         // theme changes.
         caption.Bind(TextBlock.ForegroundProperty, caption.GetResourceObservable("InkBody"));

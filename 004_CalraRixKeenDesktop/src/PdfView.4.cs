@@ -203,7 +203,7 @@ public partial class PdfView : UserControl
 
     (FormField, FormWidget)? FieldUnderPointer(PointerEventArgs e)
     {
-        if (_edit is null || !TryPageAt(e, visible: true, out PageItemViewModel page, out double fx, out double fy))
+        if (_edit is null || !TryPageAt(e, onAPage: true, out PageItemViewModel page, out double fx, out double fy))
             return null;
         IReadOnlyList<FormField> fields = FillableFields();
         // Returns early when there are no fields, so the page is not scanned.
@@ -220,9 +220,9 @@ public partial class PdfView : UserControl
     // The kinds of field that are ever given an edit box. A signature box is left out:
     // an unsigned one draws nothing, so it would have nothing to point out.
     static bool IsClickable(FormField field)
-        => !field.IsReadOnly && (field.Kind == FieldKind.Text || field.Kind == FieldKind.Checkbox
-            || field.Kind == FieldKind.Button || field.Kind == FieldKind.Listbox
-            || field.Kind == FieldKind.Combo);
+        => !field.IsReadOnly && (field.Kind == FieldKind.Text || field.Kind == FieldKind.CheckBox
+            || field.Kind == FieldKind.RadioButton || field.Kind == FieldKind.ListBox
+            || field.Kind == FieldKind.ComboBox);
 
     // The cursor that says the box can be used, set once when the pointer comes to
     // rest on it rather than on every move.
@@ -264,7 +264,7 @@ public partial class PdfView : UserControl
             case FieldKind.Text:
                 BeginTyping(field, widget);
                 return;
-            case FieldKind.Listbox or FieldKind.Combo:
+            case FieldKind.ListBox or FieldKind.ComboBox:
                 ShowChoices(field, widget, fromKeyboard);
                 return;
         }
@@ -274,15 +274,33 @@ public partial class PdfView : UserControl
         bool on = field.Value == own;
         // With this flag bit set on a button, choosing the one already on does nothing, so it can
         // only be turned off by choosing another.
-        bool exclusive = field.Kind == FieldKind.Button && (field.Flags & (1 << 14)) != 0;
+        bool exclusive = field.Kind == FieldKind.RadioButton && (field.Flags & (1 << 14)) != 0;
         if (on && exclusive) return;
 
         // Setting null takes a ticked box off. Otherwise the widget's own on state is written.
         ApplyEdit(session => session.SetButton(field.ObjectNumber, on ? null : own));
-        PageLabel.Text = field.Kind == FieldKind.Checkbox
+        PageLabel.Text = field.Kind == FieldKind.CheckBox
             ? on ? "Cleared. Ctrl+Z puts the tick back." : "Ticked. Ctrl+Z takes it away."
             : "Chosen. Ctrl+Z goes back to what was chosen.";
     }
+
+    // An option picked from a list's menu: it becomes the choice, or, where several may be
+    // chosen at once, it is added to them or taken out.
+
+    void ActOnField(FormField field, FormWidget widget, FormOption pick)
+    {
+        var values = field.Values ?? [];
+        IReadOnlyList<string> chosen = !field.IsMultiSelect ? [pick.Export]
+            : values.Contains(pick.Export) ? values.Where(value => value != pick.Export).ToList()
+            : [.. values, pick.Export];
+        ApplyEdit(session => session.SetChoice(field.ObjectNumber, chosen));
+        PageLabel.Text = "Chosen. Ctrl+Z goes back to what was chosen.";
+    }
+
+    // "Type something else…": a box over the list, typed in like a text field, whose text
+    // becomes the choice when it is kept.
+
+    void BeginTypingChoice(FormField field, FormWidget widget) => BeginTyping(field, widget);
     // Opens a text box over the writing area, typed straight into the way it will be
     // printed.
 
@@ -398,7 +416,11 @@ public partial class PdfView : UserControl
         // Text left as it was makes no edit, so no empty undo step is added.
         if (keep && typed != (field.Value ?? ""))
         {
-            ApplyEdit(session => session.SetText(field.ObjectNumber, typed));
+            ApplyEdit(session =>
+            {
+                if (field.Kind == FieldKind.ComboBox) session.SetChoice(field.ObjectNumber, [typed]);
+                else session.SetText(field.ObjectNumber, typed);
+            });
             PageLabel.Text = "Filled in. Ctrl+Z takes it back.";
         }
     }

@@ -312,7 +312,7 @@ namespace CalraRix.Keen.Desktop
 
         private PageLink? LinkUnderPointer(PointerEventArgs e)
         {
-            if (_edit is null || !TryPageAt(e, clamp: true, out var page, out double x, out double y))
+            if (_edit is null || !TryPageAt(e, onAPage: true, out var page, out double x, out double y))
                 return null;
             var links = LinksOn(page);
             // Searched from last to first, so where links overlap the last in the list wins.
@@ -566,9 +566,9 @@ namespace CalraRix.Keen.Desktop
             return annotations;
         }
 
-        private (PageItemViewModel Page, PageAnnotation Note)? AnnotationUnderPointer(PointerEventArgs e)
+        private (PageItemViewModel Page, PageAnnotation Annotation)? AnnotationUnderPointer(PointerEventArgs e)
         {
-            if (_edit is null || !TryPageAt(e, clamp: true, out var page, out double x, out double y))
+            if (_edit is null || !TryPageAt(e, onAPage: true, out var page, out double x, out double y))
                 return null;
             var notes = AnnotationsOn(page);
             // Searched from last to first, so the last note in the list wins where notes overlap.

@@ -28,10 +28,10 @@ public partial class PdfView : UserControl
         page.Bind(MarginProperty, FromView(PageGapProperty));
         page.Bind(Border.BackgroundProperty, page.GetResourceObservable("PaperSheet"));
         page.Bind(CursorProperty, FromView(PageCursorProperty));
-        // The sheet's size comes from the item's Width and Height, and the image fills it with
+        // The sheet's size comes from the item's DisplayWidth and DisplayHeight, and the image fills it with
         // Stretch.Fill, even if that distorts its aspect ratio.
-        page.Bind(WidthProperty, new Binding("Width"));
-        page.Bind(HeightProperty, new Binding("Height"));
+        page.Bind(WidthProperty, new Binding("DisplayWidth"));
+        page.Bind(HeightProperty, new Binding("DisplayHeight"));
 
         // Grid children share one cell and stack in insertion order, so the image is drawn first,
         // then the notice, then the overlays on top.
@@ -50,8 +50,8 @@ public partial class PdfView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // The notice is hidden when Message is null or empty.
-        notice.Bind(IsVisibleProperty, new Binding("Message") { Converter = StringConverters.IsNotNullOrEmpty });
+        // The notice is hidden when DrawFailure is null or empty.
+        notice.Bind(IsVisibleProperty, new Binding("DrawFailure") { Converter = StringConverters.IsNotNullOrEmpty });
         notice.Bind(Border.BackgroundProperty, notice.GetResourceObservable("PaperPanel"));
 
         var noticeText = new TextBlock
@@ -59,15 +59,15 @@ public partial class PdfView : UserControl
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = TextAlignment.Center
         };
-        noticeText.Bind(TextBlock.TextProperty, new Binding("Message"));
+        noticeText.Bind(TextBlock.TextProperty, new Binding("DrawFailure"));
         noticeText.Bind(TextBlock.ForegroundProperty, noticeText.GetResourceObservable("InkBody"));
         notice.Child = noticeText;
         layers.Children.Add(notice);
 
-        layers.Children.Add(BuildOverlay("FormFields", "Form fields", CreateFormFieldsPanel, CreateFormFieldItem));
-        layers.Children.Add(BuildOverlay("SelectionRects", "Selected text", CreateSelectionPanel, CreateSelectionItem));
+        layers.Children.Add(BuildOverlay("FieldBoxes", "Form fields", CreateFormFieldsPanel, CreateFormFieldItem));
+        layers.Children.Add(BuildOverlay("Selection", "Selected text", CreateSelectionPanel, CreateSelectionItem));
         layers.Children.Add(BuildOverlay("Highlights", "Highlights", CreateHighlightsPanel, CreateHighlightItem));
-        layers.Children.Add(BuildOverlay("Signatures", "Signatures", CreateSignaturesPanel, CreateSignatureItem));
+        layers.Children.Add(BuildOverlay("SignatureLayer", "Signatures", CreateSignaturesPanel, CreateSignatureItem));
 
         return page;
     }
@@ -103,8 +103,8 @@ public partial class PdfView : UserControl
         // panel, so Canvas.Left and Canvas.Top must be set there rather than on the item's own
         // control for a Canvas panel to place it.
         var placement = new Style(x => x.OfType<ContentPresenter>());
-        placement.Setters.Add(new Setter(Canvas.LeftProperty, new Binding("Left")));
-        placement.Setters.Add(new Setter(Canvas.TopProperty, new Binding("Top")));
+        placement.Setters.Add(new Setter(Canvas.LeftProperty, new Binding("X")));
+        placement.Setters.Add(new Setter(Canvas.TopProperty, new Binding("Y")));
         overlay.Styles.Add(placement);
 
         return overlay;

@@ -513,7 +513,7 @@ public partial class PdfView
         // Read before the spread and zoom change, which move what counts as the current page.
         var page = _currentPage?.Index ?? 0;
         _presenting = new BeforePresenting(_zoom.Mode, _zoom.Percent, _railVisible, _spread);
-        SetSpread(PageSpread.Single, save: false);   // One per screen, and remembered not at all.
+        SetSpread(PageSpread.One, keepPlace: false);   // One per screen, and remembered not at all.
         StatusBar.IsVisible = false;
         ShowRail(false, _railWidth);
         PagesList.Classes.Add("presenting");

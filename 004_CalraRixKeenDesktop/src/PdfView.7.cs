@@ -416,7 +416,7 @@ public partial class PdfView : UserControl
             ClipToBounds = true,
             [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Disabled,
             [ScrollViewer.VerticalScrollBarVisibilityProperty] = ScrollBarVisibility.Auto,
-            ItemsPanel = new FuncTemplate<Panel?>(BuildThumbsPanel),
+            ItemsPanel = WrapItemsPanel,
             Styles =
             {
                 Styled(x => x.OfType<ListBoxItem>(),
@@ -449,7 +449,7 @@ public partial class PdfView : UserControl
                     new Setter(TextBlock.ForegroundProperty, Res("AccentOnInk")),
                     new Setter(TextBlock.FontWeightProperty, FontWeight.SemiBold)),
             },
-            ItemTemplate = new FuncDataTemplate<PageItemViewModel>((page, _) => BuildThumb(page)),
+            ItemTemplate = new FuncDataTemplate<PageItemViewModel>((page, _) => (Control)TemplateBuilders.BuildThumbnail(null!)),
         };
 
         ResultsList = new ListBox
@@ -461,7 +461,7 @@ public partial class PdfView : UserControl
             IsVisible = false,
             Padding = new Thickness(4),
             [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Disabled,
-            ItemTemplate = new FuncDataTemplate<SearchResultItem>((result, _) => BuildResult(result)),
+            ItemTemplate = new FuncDataTemplate<SearchResultItem>((result, _) => (Control)TemplateBuilders.BuildSearchHit(null!)),
         };
         ResultsList.SelectionChanged += OnResultPicked;
 
@@ -491,7 +491,7 @@ public partial class PdfView : UserControl
                     new Setter(Border.BackgroundProperty, Res("AccentWashHover"))),
             },
             ItemTemplate = new FuncTreeDataTemplate<BookmarkItem>(
-                (bookmark, _) => BuildBookmark(bookmark),
+                (bookmark, _) => BuildItemCaption(),
                 bookmark => bookmark.Children),
         };
         BookmarksTree.Tapped += OnBookmarkTapped;
@@ -702,7 +702,7 @@ public partial class PdfView : UserControl
             },
             DataTemplates =
             {
-                new FuncDataTemplate<PageItemViewModel>((page, _) => BuildPage(page)),
+                new FuncDataTemplate<PageItemViewModel>((page, _) => BuildPage()),
                 new FuncDataTemplate<PageRowViewModel>((row, _) => BuildPageRow(row)),
             },
         };

@@ -7,7 +7,7 @@ namespace CalraRix.Keen.Desktop;
 
 public partial class PdfView : UserControl
 {
-    public readonly partial record struct PageActions(bool Rotate, bool Delete, bool Duplicate, bool Extract, bool Insert, bool InsertBlank, bool Split);
+    public readonly partial record struct PageActions;
     /// <summary>
     /// State of a note being dragged on a page, kept from press until release.
     /// </summary>
@@ -22,7 +22,7 @@ public partial class PdfView : UserControl
         /// </summary>
         public required (double X, double Y) StartOnPage { get; init; }
         // Where the note is, on the screen, when the press began.
-        public required (double Left, double Top, double Right, double Bottom) Shown { get; init; }
+        public required (double X, double Y, double Width, double Height) Shown { get; init; }
         public (double X, double Y) At { get; set; }
         /// <summary>
         /// Stays false until the pointer actually moves, telling a drag apart from a plain click.

@@ -86,7 +86,7 @@ public partial class PdfView : UserControl
         // Disabling the button stops a second click from starting a parallel open.
         EditAnywayButton.IsEnabled = false;
         HeavyBarText.Text = "Opening it for editing. The rest of Keen keeps working meanwhile.";
-        var result = await Task.Run(() => PdfEditSession.OpenForEditing(pdf, password));
+        var result = await Task.Run(() => PdfEditSession.OpenHeavy(pdf, password));
         // The await may outlast a reload or a close; if the generation moved on or another file
         // replaced _pdf, this result belongs to a stale document and must not be bound.
         if (generation != _heavyGeneration || pdf != _pdf)
@@ -113,7 +113,7 @@ public partial class PdfView : UserControl
             return;
         }
         var tooLarge = result.TooLarge;
-        HeavyBarText.Text = tooLarge is not null && tooLarge.Kind == TooLargeKind.PastHalfOfMemory
+        HeavyBarText.Text = tooLarge is not null && tooLarge.Kind == TooLargeKind.Computer
             ? HeavyWords.PastHalf(tooLarge.Limit)
             : result.Session is not null
                 ? "Keen still cannot edit this file: the renderer and the engine disagree about its page count. Nothing in the file was changed."

@@ -168,7 +168,7 @@ public partial class PdfView
     {
         // Any typing under way is committed first, so an answer half typed into another field is
         // kept before the list takes over.
-        EndTyping(commit: true);
+        EndTyping(keep: true);
         _choices.Items.Clear();
         // A set, so each option's check is one lookup; options are matched by their export value,
         // not by what is shown.
@@ -219,11 +219,10 @@ public partial class PdfView
         _choices.Closed += (_, _) =>
         {
             FieldEditLayer.Children.Remove(anchor);
-            // After the menu closes, focus goes back to the control of the field still focused, at
-            // input priority so it comes after the menu has let go.
-            if (_fieldFocus is var (name, pageIndex))
-                Dispatcher.UIThread.Post(() => FocusControl(_pagePanels.GetValueOrDefault(pageIndex)?.Fields.GetValueOrDefault(name)),
-                    DispatcherPriority.Input);
+            // After the menu closes, focus goes back to the view, whose keys move the field still
+            // focused, at input priority so it comes after the menu has let go.
+            if (_fieldFocus is not null)
+                Dispatcher.UIThread.Post(() => Focus(), DispatcherPriority.Input);
         };
         _choices.ShowAt(anchor);
     }

@@ -85,7 +85,7 @@ public partial class PdfView : UserControl
 
         // A percent zoom is restored by its value; any other mode is restored by the mode, so fit
         // modes are measured again for the new size.
-        if (before.Mode == ZoomMode.Percent)
+        if (before.Mode == ZoomMode.Custom)
         {
             _zoom.SetPercent(before.Percent);
         }
@@ -269,7 +269,7 @@ public partial class PdfView : UserControl
             : null;
 
         _spread = spread;
-        if (spread == PageSpread.Single)
+        if (spread == PageSpread.One)
         {
             PagesList.ItemsSource = _pages;
         }
@@ -299,25 +299,25 @@ public partial class PdfView : UserControl
         SpreadChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    private void OnSpreadOne(object? sender, RoutedEventArgs e) => SetSpread(PageSpread.Single);
+    private void OnSpreadOne(object? sender, RoutedEventArgs e) => SetSpread(PageSpread.One);
 
     private void OnSpreadTwo(object? sender, RoutedEventArgs e) => SetSpread(PageSpread.Two);
 
-    private void OnSpreadCover(object? sender, RoutedEventArgs e) => SetSpread(PageSpread.Cover);
+    private void OnSpreadCover(object? sender, RoutedEventArgs e) => SetSpread(PageSpread.TwoCoverAlone);
 
     private void ShowSpreadInMenu()
     {
-        SpreadOneItem.IsChecked = _spread == PageSpread.Single;
+        SpreadOneItem.IsChecked = _spread == PageSpread.One;
         SpreadTwoItem.IsChecked = _spread == PageSpread.Two;
-        SpreadCoverItem.IsChecked = _spread == PageSpread.Cover;
+        SpreadCoverItem.IsChecked = _spread == PageSpread.TwoCoverAlone;
     }
 
     private void UseSpread(PageSpread spread)
     {
-        // An undefined stored value falls back to Single. Unlike SetSpread, this neither keeps the
+        // An undefined stored value falls back to One. Unlike SetSpread, this neither keeps the
         // place nor raises SpreadChanged.
-        _spread = Enum.IsDefined(spread) ? spread : PageSpread.Single;
-        if (_spread == PageSpread.Single)
+        _spread = Enum.IsDefined(spread) ? spread : PageSpread.One;
+        if (_spread == PageSpread.One)
         {
             PagesList.ItemsSource = _pages;
         }
@@ -330,7 +330,7 @@ public partial class PdfView : UserControl
 
     private void OnPagesChangedForRows(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        if (_spread == PageSpread.Single)
+        if (_spread == PageSpread.One)
         {
             return;
         }
@@ -375,7 +375,7 @@ public partial class PdfView : UserControl
     private Image? ImageOf(PageItemViewModel page)
     {
         object item = page;
-        if (_spread != PageSpread.Single)
+        if (_spread != PageSpread.One)
         {
             // In spread mode each container is a row, so the row's container is found first, then
             // the Image bound to this page inside it.
@@ -393,7 +393,7 @@ public partial class PdfView : UserControl
             return null;
         }
 
-        if (_spread != PageSpread.Single)
+        if (_spread != PageSpread.One)
         {
             return container.GetVisualDescendants().OfType<Image>().FirstOrDefault(image => image.DataContext == page);
         }
@@ -413,7 +413,7 @@ public partial class PdfView : UserControl
         }
 
         double tallest = _pages.Max(p => p.PointHeight);
-        if (_spread == PageSpread.Single)
+        if (_spread == PageSpread.One)
         {
             return (available, _pages.Max(p => p.PointWidth), tallest);
         }
@@ -425,7 +425,7 @@ public partial class PdfView : UserControl
 
     private string PagePositionText(int current)
     {
-        if (_spread != PageSpread.Single)
+        if (_spread != PageSpread.One)
         {
             int rowIndex = PageRows.RowOf(current, _pages.Count, _spread);
             if (rowIndex >= 0)

@@ -429,7 +429,7 @@ public partial class PdfView : UserControl
         using var patient = _renderer.BePatient();
         return string.Join(Environment.NewLine,
             selection.Ranges(_renderer.CharacterCount)
-                .Select(range => _renderer.TextIn(range.page, range.start, range.length))
+                .Select(range => _renderer.TextIn(range.Page, range.Start, range.Length))
                 .Where(text => text.Length > 0));
     }
 
@@ -566,8 +566,8 @@ public partial class PdfView : UserControl
     /// </summary>
     public void Activate()
     {
-        // persist is false because the tool is being read back from the settings, not changed.
-        SetTool(_settings.Tool, persist: false);
+        // remember is false because the tool is being read back from the settings, not changed.
+        SetTool(_settings.Tool, remember: false);
         ShowRail(_settings.RailShown, new GridLength(_settings.RailWidth));
         // Realised pages whose images were dropped on deactivation are rendered again.
         foreach (var page in _realized)
@@ -583,13 +583,13 @@ public partial class PdfView : UserControl
 
     public void FinishEditing()
     {
-        EndTyping(commit: true);
+        EndTyping(keep: true);
         CommitPendingSignature();
     }
 
     public void Deactivate()
     {
-        EndTyping(commit: true);
+        EndTyping(keep: true);
         CancelDrag();
         HideNoteTip();
         if (_railVisible)

@@ -164,7 +164,7 @@ public partial class PdfView
             return;
         }
 
-        string size = HeavyWords.FileSize(stats.FileSize);
+        string size = EditCost.Words(stats.FileSize);
         // A page count of zero or less drops the page figure from the text.
         HeavyBarText.Text = stats.PageCount > 0
             ? $"Large file ({size}, {stats.PageCount:N0} pages). Reading stays light, but changing a page here copies the whole document into working memory first, which can take a while on a file this size."
@@ -698,7 +698,7 @@ public partial class PdfView
         bool panWithPrimary = middleDown || e.KeyModifiers.HasFlag(KeyModifiers.Alt) || _tool == PointerTool.Hand;
 
         // A left press on page text starts a selection instead of a pan.
-        if (leftDown && !panWithPrimary && TryTextPointAt(e, selecting: true, out TextPoint point0))
+        if (leftDown && !panWithPrimary && TryTextPointAt(e, onAPage: true, out TextPoint point0))
         {
             StartSelecting(point0, e);
             e.Handled = true;
@@ -800,7 +800,7 @@ public partial class PdfView
     private void TrackSignatureHover(PointerEventArgs e)
     {
         PendingSignature? pending = SignatureUnderHand();
-        bool over = pending != null && TryPageAt(e, over: false, out PageItemViewModel page, out double x, out double y) && Touches(pending, page, x, y);
+        bool over = pending != null && TryPageAt(e, onAPage: false, out PageItemViewModel page, out double x, out double y) && Touches(pending, page, x, y);
 
         if (over != _overSignature)
         {
@@ -857,7 +857,7 @@ public partial class PdfView
     {
         SignaturePicture? armed = _armed;
 
-        if (armed is null || !TryPageAt(e, over: true, out PageItemViewModel page, out double x, out double y))
+        if (armed is null || !TryPageAt(e, onAPage: true, out PageItemViewModel page, out double x, out double y))
         {
             return false;
         }
@@ -899,7 +899,7 @@ public partial class PdfView
 
         // A press off the page or on another page applies the pending signature and lets the press
         // go on.
-        if (!TryPageAt(e, over: false, out PageItemViewModel page, out double x, out double y) || page.Index != pending.PageIndex)
+        if (!TryPageAt(e, onAPage: false, out PageItemViewModel page, out double x, out double y) || page.Index != pending.PageIndex)
         {
             CommitPendingSignature();
             return false;
