@@ -55,6 +55,8 @@ internal static class CommandPdfs
     /// One 300 × 400 page, AES-128, user password "secret", its permissions refusing assembly (made with
     /// <c>qpdf --encrypt secret owner 128 --use-aes=y --assemble=n</c>).
     /// </summary>
-    public static byte[] Locked([CallerFilePath] string here = "") =>
-        File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(here)!, "Files", "locked-no-assembly.pdf"));
+    public static byte[] Locked() =>
+        File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(ThisFile())!, "Files", "locked-no-assembly.pdf"));
+
+    private static string ThisFile([CallerFilePath] string path = "") => path;
 }
