@@ -24,8 +24,8 @@ namespace CalraRix.Pdf.Core.Editing;
 public sealed class PageEditor
 {
     private const int PrintFlag = 4;
-    private const int MaxOutlineDepth = 64;
-    private const int MaxOutlineItems = 20000;
+    internal const int MaxOutlineDepth = 64;
+    internal const int MaxOutlineItems = 20000;
 
     private readonly PdfDocument _document;
     private readonly PdfReference _pagesReference;
@@ -2440,7 +2440,10 @@ public sealed class PageEditor
     }
 
     /// <summary>An outline node's children, in order, stopping at a cycle or a broken link.</summary>
-    private List<(PdfReference Reference, PdfDictionary Node)> Children(PdfDictionary node)
+    private List<(PdfReference Reference, PdfDictionary Node)> Children(PdfDictionary node) => Children(_document, node);
+
+    /// <inheritdoc cref="Children(PdfDictionary)"/>
+    internal static List<(PdfReference Reference, PdfDictionary Node)> Children(PdfDocument document, PdfDictionary node)
     {
         List<(PdfReference Reference, PdfDictionary Node)> children = new();
         HashSet<int> seen = new();
@@ -2449,7 +2452,7 @@ public sealed class PageEditor
         // MaxOutlineItems children, so a broken /Next chain cannot loop.
         while (at is PdfReference reference && seen.Add(reference.ObjectNumber) && children.Count < MaxOutlineItems)
         {
-            if (_document.Resolve(reference) is not PdfDictionary child)
+            if (document.Resolve(reference) is not PdfDictionary child)
             {
                 break;
             }
