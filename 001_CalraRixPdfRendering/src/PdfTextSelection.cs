@@ -467,8 +467,8 @@ public static class PdfTextSelection
 
     private static TextRect Normalize(double left, double top, double right, double bottom, double pageWidth, double pageHeight) =>
         new(
-            Left: left / pageWidth,
-            Top: top / pageHeight,
+            X: left / pageWidth,
+            Y: top / pageHeight,
             Width: Math.Max(0, right - left) / pageWidth,
             Height: Math.Max(0, bottom - top) / pageHeight);
 }

@@ -112,16 +112,12 @@ public partial class MainWindow : Window
     {
         // SearchOptions is copied by value here, so _searchOptions changes only through
         // SetSearchOptions, which also runs the search again.
-        var options = _searchOptions;
-        options.MatchCase = !_searchOptions.MatchCase;
-        SetSearchOptions(options);
+        SetSearchOptions(_searchOptions with { MatchCase = !_searchOptions.MatchCase });
     }
 
     private void OnWholeWord(object? sender, RoutedEventArgs e)
     {
-        var options = _searchOptions;
-        options.WholeWord = !_searchOptions.WholeWord;
-        SetSearchOptions(options);
+        SetSearchOptions(_searchOptions with { WholeWord = !_searchOptions.WholeWord });
     }
 
     /// <summary>Changing a rule is itself a choice about the search, so it is
