@@ -1346,10 +1346,11 @@ public sealed class PageEditor
         // The cut value is copied to a local so that both lambdas capture the final text, not the
         // parameter variable.
         string text = value;
+        // A password field draws mask characters, so those are what the font must hold.
         Fill(field, fieldNumber, TextString(value), null,
             (look, font, resource) => FieldAppearance.Text(look, text, font, resource,
                 (flags & MultiLine) != 0, comb, maxLength, (flags & Password) != 0),
-            text, XfaFor(fieldNumber, list: false,
+            (flags & Password) != 0 ? FieldAppearance.Masked(text) : text, XfaFor(fieldNumber, list: false,
                 values: (_, _, _, _) => [text]));
     }
 

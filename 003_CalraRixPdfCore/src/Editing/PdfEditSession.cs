@@ -328,7 +328,7 @@ public sealed class PdfEditSession
     public DocumentForm Form() => FormReader.Read(_document);
 
     /// <summary>Sets a button field to state <paramref name="onState"/>.</summary>
-    public void SetButton(int fieldNumber, string onState) =>
+    public void SetButton(int fieldNumber, string? onState) =>
         Apply(() => _editor.SetButton(fieldNumber, onState));
 
     /// <summary>Sets a text field's value.</summary>

@@ -13,8 +13,8 @@ public sealed record FormWidget(
     double Bottom,
     double Right,
     double Top,
-    string OnState,
-    string State,
+    string? OnState,
+    string? State,
     bool IsHidden = false);
 
 // ---------------------------------------------------------------------
