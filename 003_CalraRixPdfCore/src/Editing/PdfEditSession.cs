@@ -327,7 +327,7 @@ public sealed class PdfEditSession
     /// <summary>Reads the document's form.</summary>
     public DocumentForm Form() => FormReader.Read(_document);
 
-    /// <summary>Sets a button field to state <paramref name="onState"/>.</summary>
+    /// <summary>Sets a button field to state <paramref name="onState"/>, or clears it with null.</summary>
     public void SetButton(int fieldNumber, string? onState) =>
         Apply(() => _editor.SetButton(fieldNumber, onState));
 
