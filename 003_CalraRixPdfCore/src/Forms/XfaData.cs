@@ -149,7 +149,7 @@ internal sealed class XfaData
         {
             if (key != PdfName.Filter && key != DecodeParms && key != PdfName.Length)
             {
-                replacement.Set(key, stream.Get(key));
+                replacement.Set(key, stream.Get(key)!);
             }
         }
         return replacement;
