@@ -24,8 +24,8 @@ namespace CalraRix.Pdf.Core.Editing;
 public sealed class PageEditor
 {
     private const int PrintFlag = 4;
-    private const int MaxOutlineDepth = 64;
-    private const int MaxOutlineItems = 20000;
+    internal const int MaxOutlineDepth = 64;
+    internal const int MaxOutlineItems = 20000;
 
     private readonly PdfDocument _document;
     private readonly PdfReference _pagesReference;
@@ -1346,10 +1346,11 @@ public sealed class PageEditor
         // The cut value is copied to a local so that both lambdas capture the final text, not the
         // parameter variable.
         string text = value;
+        // A password field draws mask characters, so those are what the font must hold.
         Fill(field, fieldNumber, TextString(value), null,
             (look, font, resource) => FieldAppearance.Text(look, text, font, resource,
                 (flags & MultiLine) != 0, comb, maxLength, (flags & Password) != 0),
-            text, XfaFor(fieldNumber, list: false,
+            (flags & Password) != 0 ? FieldAppearance.Masked(text) : text, XfaFor(fieldNumber, list: false,
                 values: (_, _, _, _) => [text]));
     }
 
@@ -2440,7 +2441,10 @@ public sealed class PageEditor
     }
 
     /// <summary>An outline node's children, in order, stopping at a cycle or a broken link.</summary>
-    private List<(PdfReference Reference, PdfDictionary Node)> Children(PdfDictionary node)
+    private List<(PdfReference Reference, PdfDictionary Node)> Children(PdfDictionary node) => Children(_document, node);
+
+    /// <inheritdoc cref="Children(PdfDictionary)"/>
+    internal static List<(PdfReference Reference, PdfDictionary Node)> Children(PdfDocument document, PdfDictionary node)
     {
         List<(PdfReference Reference, PdfDictionary Node)> children = new();
         HashSet<int> seen = new();
@@ -2449,7 +2453,7 @@ public sealed class PageEditor
         // MaxOutlineItems children, so a broken /Next chain cannot loop.
         while (at is PdfReference reference && seen.Add(reference.ObjectNumber) && children.Count < MaxOutlineItems)
         {
-            if (_document.Resolve(reference) is not PdfDictionary child)
+            if (document.Resolve(reference) is not PdfDictionary child)
             {
                 break;
             }
