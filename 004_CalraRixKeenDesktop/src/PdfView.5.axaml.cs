@@ -5,8 +5,9 @@ namespace CalraRix.Keen.Desktop;
 public partial class PdfView : UserControl
 {
     /// <summary>
-    /// InitializeComponent loads PdfView.axaml; bindings resolve against the DataContext set by the
-    /// parent.
+    /// A view with settings of its own, as they start out; the layout is built in code by InitializeComponent.
     /// </summary>
-    public PdfView() => InitializeComponent();
+    public PdfView() : this(new PdfViewSettings())
+    {
+    }
 }
