@@ -149,8 +149,7 @@ public partial class PdfView
     public void CloseDocument()
     {
         RememberWhereWeWere();
-        EndRunningSearch();
-        _search = SearchResults.None;
+        ClearSearch();
         EndTyping(keep: false);
         CancelPendingSignature();
         _armed = null;
@@ -167,9 +166,6 @@ public partial class PdfView
         _heavyGeneration++;
         _thumbs.ReplaceAll([]);
         _pages.ReplaceAll([]);
-        _annotations.Clear();
-        _links.Clear();
-        _back.Clear();
 
         _edit = null;
         _pdf = null;
