@@ -23,8 +23,8 @@ internal sealed class AppendBasis
         long startXref,
         bool xrefIsStream,
         int size,
-        PdfReference encrypt,
-        PdfObject id,
+        PdfReference? encrypt,
+        PdfObject? id,
         Dictionary<int, byte[]> fingerprints,
         bool onlyUsageRights)
     {

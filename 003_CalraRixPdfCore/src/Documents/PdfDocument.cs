@@ -93,6 +93,13 @@ public sealed class PdfDocument
 
     internal DocumentProtection? Protection { get; private init; }
 
+    /// <summary>What the file's protection was written to allow, or null when it was not protected.</summary>
+    public DocumentPermissions? Permissions =>
+        Protection?.Dictionary.Get(new PdfName("P")) is PdfInteger p ? new DocumentPermissions(p.Value) : null;
+
+    /// <summary>A subtype the opener gives the file, kept with the document; nothing in Core reads it.</summary>
+    public string? SubtypeOverride { get; set; }
+
     /// <summary>
     /// The length of the bytes the file was loaded from.
     /// </summary>

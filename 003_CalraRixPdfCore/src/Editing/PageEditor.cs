@@ -2198,9 +2198,9 @@ public sealed class PageEditor
                 Math.Min(y1, y2) - offsetY,
                 Math.Max(x1, x2) - offsetX,
                 Math.Max(y1, y2) - offsetY,
-                Text(annotation.Get(PdfName.Contents)),
-                Text(annotation.Get(Author)),
-                Text(annotation.Get(Modified)),
+                Text(annotation.Get(PdfName.Contents)) ?? "",
+                Text(annotation.Get(Author)) ?? "",
+                Text(annotation.Get(Modified)) ?? "",
                 QuadsOf(annotation, offsetX, offsetY),
                 AnchorOf(page, reference.ObjectNumber, offsetX, offsetY),
                 ColourOf(annotation)));
