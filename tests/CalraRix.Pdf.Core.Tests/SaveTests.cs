@@ -61,6 +61,18 @@ public class SaveTests
         Assert.False(File.Exists(path));
     }
 
+    [Fact]
+    public void AFileIsKnownUnderAnotherPathButNotAnotherFileWithTheSameBytes()
+    {
+        string path = TempFile([1]);
+        string link = path + ".link";
+        File.CreateSymbolicLink(link, path);
+        string other = TempFile([1]);
+
+        Assert.True(FileIdentity.Same(link, path));
+        Assert.False(FileIdentity.Same(other, path));
+    }
+
     private static string TempFile(byte[] bytes)
     {
         string folder = Directory.CreateTempSubdirectory("keen-save-").FullName;
