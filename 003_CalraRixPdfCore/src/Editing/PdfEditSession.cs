@@ -327,8 +327,8 @@ public sealed class PdfEditSession
     /// <summary>Reads the document's form.</summary>
     public DocumentForm Form() => FormReader.Read(_document);
 
-    /// <summary>Sets a button field to state <paramref name="onState"/>.</summary>
-    public void SetButton(int fieldNumber, string onState) =>
+    /// <summary>Sets a button field to state <paramref name="onState"/>, or clears it with null.</summary>
+    public void SetButton(int fieldNumber, string? onState) =>
         Apply(() => _editor.SetButton(fieldNumber, onState));
 
     /// <summary>Sets a text field's value.</summary>
