@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia;
@@ -35,9 +36,12 @@ public static class TestApp
         Directory.CreateDirectory(Path.GetDirectoryName(agreement)!);
         File.WriteAllText(agreement, JsonSerializer.Serialize(new { Version = Agreement.Version, When = DateTimeOffset.Now }));
 
-        return AppBuilder.Configure<App>()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions())
-            .AfterSetup(builder => builder.Instance!.ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime());
+        var builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // The headless session sets the app up itself; AppBuilder takes a lifetime only through
+        // SetupWithLifetime, which would set it up first, so the lifetime is handed over here.
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+        return builder;
     }
 }
 
