@@ -185,7 +185,8 @@ public sealed class PdfHelper
                 if (document.Home is { } home) { home.Homes--; }
             }
         }
-        foreach (var worker in _workers)
+        // Only a worker that has run can have been sent the session.
+        foreach (var worker in _workers.Where(worker => worker.Started))
         {
             worker.Enqueue(new Closing(session.Id, last ? document.Id : null));
         }
@@ -342,6 +343,12 @@ public sealed class PdfHelper
             get { lock (_queue) { return _queue.Count; } }
         }
 
+        /// <summary>Whether this worker has been given anything to do yet.</summary>
+        public bool Started
+        {
+            get { lock (_queue) { return _thread is not null; } }
+        }
+
         /// <summary>The running child's process id, 0 when none runs.</summary>
         internal int ChildId { get; private set; }
 
@@ -495,7 +502,7 @@ public sealed class PdfHelper
             }
         }
 
-        string NotStarted() => "the PDF helper could not be started: " + (_lastSaid ?? "it stopped at once") + ".";
+        string NotStarted() => "The PDF helper could not be started: " + (_lastSaid ?? "it stopped at once") + ".";
 
         /// <summary>
         /// Starts this program again as <c>--pdf-helper</c>. Started through the <c>dotnet</c>
