@@ -43,7 +43,6 @@ public static class HelperHost
         // then sends its first request: containment is checked once that has come.
         var first = OperatingSystem.IsWindows() ? HelperWire.ReadFrame(input) : null;
         HelperSandbox.Enter();
-        if (!HelperSandbox.Entered) { Console.Error.WriteLine("The PDF helper is running without containment."); }
 
         try
         {
@@ -116,6 +115,10 @@ public static class HelperHost
                 // Loading PDFium here, before any document comes, is what makes an early start
                 // worth it; a library that cannot be loaded shows up as a failed first answer.
                 PdfiumNative.EnsureInitialised();
+                // The one line it says when all is well, so the front end's log shows it started.
+                Console.Error.WriteLine(HelperSandbox.Entered
+                    ? $"started as process {Environment.ProcessId}, contained."
+                    : $"started as process {Environment.ProcessId}, running without containment.");
                 to.Write(Environment.ProcessId);
                 to.Write(HelperSandbox.Entered);
                 break;
