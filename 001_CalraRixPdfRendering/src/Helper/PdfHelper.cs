@@ -571,7 +571,9 @@ public sealed class PdfHelper
         /// </summary>
         BinaryReader Send(Action<BinaryWriter> request, int room, bool secret)
         {
-            var body = secret ? Pinned(room) : new MemoryStream();
+            // Sized beforehand where the size is known, so a document's bytes are not copied again
+            // and again as the body grows.
+            var body = secret ? Pinned(room) : new MemoryStream(room);
             byte[] frame;
             var child = _child!;
             // Ending the child is what breaks the wait for an answer that does not come.
