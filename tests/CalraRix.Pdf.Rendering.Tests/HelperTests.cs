@@ -79,6 +79,20 @@ public sealed class HelperTests
     }
 
     [Fact]
+    public async Task SuggestsWordsOfThePagesReadOnce()
+    {
+        using var session = new RemoteSession(PdfHelper.Shared, TwoPages(), 1, null);
+
+        await session.ReadWordsOfAsync(0).WaitAsync(Patience, TestContext.Current.CancellationToken);
+        await session.ReadWordsOfAsync(1).WaitAsync(Patience, TestContext.Current.CancellationToken);
+        var suggestions = await session.SuggestAsync("pag", 5).WaitAsync(Patience, TestContext.Current.CancellationToken);
+
+        // "page" is on each page once: the pages read are counted once, not read again.
+        var page = Assert.Single(suggestions, each => each.Word == "page");
+        Assert.Equal(2, page.Count);
+    }
+
+    [Fact]
     public async Task ReadsPageCountSizesAndDocumentInfo()
     {
         var pdf = TwoPages();
