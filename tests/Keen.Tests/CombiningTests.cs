@@ -1,5 +1,6 @@
 using CalraRix.Keen.Desktop;
 using CalraRix.Pdf.Core.Documents;
+using CalraRix.Pdf.Core.Editing;
 using CalraRix.Pdf.Rendering;
 
 namespace Keen.Tests;
@@ -33,6 +34,9 @@ public sealed class CombiningTests
         Assert.Equal(
             [(300d, 300d), (300, 300), (300, 300), (300, 400), (200, 200), (200, 200)],
             PdfPageSizes.Read(combined).Select(s => (s.WidthPoints, s.HeightPoints)));
+        // A bookmark for each part, as the dialog promises.
+        var session = PdfEditSession.TryOpen(combined, out _)!;
+        Assert.Equal(["square", "locked", "small"], session.Navigation.Outline().Select(e => e.Title));
     }
 
     [Fact]
