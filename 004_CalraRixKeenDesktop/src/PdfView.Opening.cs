@@ -306,7 +306,8 @@ public partial class PdfView
             return;
         }
         LayOutForPresenting();
-        ShowPresentedPage(index);
+        // The relayout queues a scroll back to the reading place behind it; the page is shown after that.
+        Dispatcher.UIThread.Post(() => ShowPresentedPage(index), DispatcherPriority.Background);
         ShowPresentHint();
     }
 
