@@ -18,6 +18,14 @@ internal sealed class SavedCopyDiffersException : IOException
     /// <summary>Where the copy that did not match was kept, if it could be.</summary>
     public string? Kept { get; }
 
+    /// <summary>What the comparison found for <paramref name="name"/>, and where the copy went, if it was kept.</summary>
+    public SavedCopyDiffersException(PageDifference difference, string name, string? kept)
+        : base(Words(difference, name, kept))
+    {
+        Difference = difference;
+        Kept = kept;
+    }
+
     /// <summary>The message names what was compared, and where the copy went.</summary>
     private static string Words(PageDifference difference, string name, string? kept) =>
         difference.Reason + ", so " + name + " was left as it was." +
