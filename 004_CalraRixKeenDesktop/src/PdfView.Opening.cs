@@ -310,10 +310,4 @@ public partial class PdfView
         Dispatcher.UIThread.Post(() => ShowPresentedPage(index), DispatcherPriority.Background);
         ShowPresentHint();
     }
-
-    /// <summary>Saves the document to a path, or says why it did not.</summary>
-    private Task<(bool Saved, SaveRefusal Refusal)> Save(string path, bool replaceChanged = false, bool unchecked_ = false)
-    {
-        throw new NotImplementedException();
-    }
 }
