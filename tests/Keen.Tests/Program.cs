@@ -13,6 +13,7 @@ internal static class Program
     {
         if (args.Length != 0 && args[0] == "--pdf-helper")
             return HelperHost.Run(args);
+        TestApp.InFreshHome();
         if (args.Any(arg => arg == "--server" || arg == "--internal-msbuild-node"))
             return Xunit.MicrosoftTestingPlatform.TestPlatformTestFramework.RunAsync(args, SelfRegisteredExtensions.AddSelfRegisteredExtensions).GetAwaiter().GetResult();
         return Xunit.Runner.InProc.SystemConsole.ConsoleRunner.Run(args).GetAwaiter().GetResult();

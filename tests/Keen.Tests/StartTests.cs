@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -18,8 +17,7 @@ namespace Keen.Tests;
 /// </summary>
 public static class TestApp
 {
-    /// <summary>Before any test reads a setting: the user's folders are a fresh one.</summary>
-    [ModuleInitializer]
+    /// <summary>Before any test reads a setting (Program.Main): the user's folders are a fresh one.</summary>
     internal static void InFreshHome()
     {
         var home = Directory.CreateTempSubdirectory("keen-tests-").FullName;
