@@ -306,13 +306,8 @@ public partial class PdfView
             return;
         }
         LayOutForPresenting();
-        ShowPresentedPage(index);
+        // The relayout queues a scroll back to the reading place behind it; the page is shown after that.
+        Dispatcher.UIThread.Post(() => ShowPresentedPage(index), DispatcherPriority.Background);
         ShowPresentHint();
-    }
-
-    /// <summary>Saves the document to a path, or says why it did not.</summary>
-    private Task<(bool Saved, SaveRefusal Refusal)> Save(string path, bool replaceChanged = false, bool unchecked_ = false)
-    {
-        throw new NotImplementedException();
     }
 }
