@@ -72,7 +72,7 @@ public partial class PdfView : UserControl
         EditAnywayButton.IsVisible = !cost.PastCeiling;
     }
 
-    private async void EditAnyway()
+    private async Task EditAnyway()
     {
         // Password and document are captured before the await so the comparison afterwards sees
         // what was actually opened.

@@ -187,46 +187,7 @@ public partial class PdfView
     /// Opens a document too large to edit lightly for editing after all, with the memory it needs up to half of this
     /// computer's; the bar then says how that went.
     /// </summary>
-    private async Task TryEnterEdit(CancellationToken cancel)
-    {
-        // Captured before the await, so what comes back is compared with what was asked for.
-        var pdf = _pdf;
-        if (pdf is null || _edit is not null)
-        {
-            return;
-        }
-        var generation = _heavyGeneration;
-        var password = _password;
-        HeavyBarText.Text = "Opening it for editing. The rest of Keen keeps working meanwhile.";
-        var result = await Task.Run(() => PdfEditSession.OpenHeavy(pdf, password), cancel);
-        // A reload or a close while it opened makes this session one for a document no longer here.
-        if (generation != _heavyGeneration || pdf != _pdf)
-        {
-            Dispatcher.UIThread.Post(GiveMemoryBack, DispatcherPriority.Background);
-            return;
-        }
-        EditAnywayButton.IsVisible = false;
-        var session = result.Session;
-        // Page indices are shared between the engine and the pages drawn, so they must agree on the count.
-        if (session is not null && session.Pages.Count == _pages.Count)
-        {
-            _edit = session;
-            TakeBaseline(_pdf, _password);
-            BindPagesToEdit();
-            ShowReadOnlyBadge(null);
-            UpdateEditCommands();
-            LoadNavigation();
-            HeavyBarText.Text = HeavyWords.Editing(session.EstimatedMemory,
-                GC.GetGCMemoryInfo().TotalAvailableMemoryBytes);
-            return;
-        }
-        var tooLarge = result.TooLarge;
-        HeavyBarText.Text = tooLarge is not null && tooLarge.Kind == TooLargeKind.Computer
-            ? HeavyWords.PastHalf(tooLarge.Limit)
-            : session is not null
-                ? "Keen still cannot edit this file: the renderer and the engine disagree about its page count. Nothing in the file was changed."
-                : $"Keen still cannot edit this file: {result.DeclineReason}. Nothing in the file was changed.";
-    }
+    private Task TryEnterEdit(CancellationToken cancel) => EditAnyway();
 
     /// <summary>Keeps the unsaved work as a recovery copy, offered again if Keen stops before it is saved.</summary>
     private void KeepForRecovery()
