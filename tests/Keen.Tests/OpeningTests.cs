@@ -215,4 +215,31 @@ public class OpeningTests
         again.Close();
         other.Close();
     }
+
+    [AvaloniaFact]
+    public async Task The_recent_list_opens_a_file_pins_it_and_clears_the_rest()
+    {
+        var folder = Folder();
+        var a = Write(folder, "a.pdf", CommandPdfs.Pages(1));
+        var b = Write(folder, "b.pdf", CommandPdfs.Pages(2));
+        var window = await Started();
+        window.OpenFromElsewhere([a, b]);
+        await Until(() => Tabs(window).Count == 2);
+        Key(window, Avalonia.Input.Key.W, RawInputModifiers.Control);
+        await Until(() => Tabs(window).Count == 1);
+        var menu = (MenuFlyout)window.FindControl<SplitButton>("OpenSplitButton")!.Flyout!;
+        MenuItem Row(string name) => menu.Items.OfType<MenuItem>()
+            .Single(item => item.Header is Grid row && row.Children.OfType<TextBlock>().Single().Text == name);
+
+        Row("b.pdf").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Until(() => window.View.FilePath == b);
+        ((Grid)Row("a.pdf").Header!).Children.OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal([a], RecentFilesStore.Load().Pinned);
+        menu.Items.OfType<MenuItem>().Single(item => item.Header as string == "Clear recent")
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal([a], RecentFilesStore.Load().Pinned);
+        Assert.Empty(RecentFilesStore.Load().Recent);
+        RecentFilesStore.Unpin(a);
+        window.Close();
+    }
 }
