@@ -9,6 +9,8 @@ using Avalonia.Platform.Storage;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using CalraRix.Keen.Desktop;
+using CalraRix.Pdf.Core.Documents;
+using CalraRix.Pdf.Core.Editing;
 using CalraRix.Pdf.Viewer;
 
 namespace Keen.Tests;
@@ -17,8 +19,11 @@ namespace Keen.Tests;
 /// Every way a file reaches the window, as the program joins it: handed over (command line, a second start), dropped,
 /// many at once, and the session and places brought back; then the tab keys over what was opened.
 /// </summary>
-public class OpeningTests
+public class OpeningTests : IDisposable
 {
+    /// <summary>The session each test's windows leave behind is not the next test's start.</summary>
+    public void Dispose() => LastSession.Remember([], null, on: false);
+
     private static string Folder() => Directory.CreateTempSubdirectory("keen-open-").FullName;
 
     private static string Write(string folder, string name, byte[] bytes)
@@ -240,6 +245,40 @@ public class OpeningTests
         Assert.Equal([a], RecentFilesStore.Load().Pinned);
         Assert.Empty(RecentFilesStore.Load().Recent);
         RecentFilesStore.Unpin(a);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_protected_file_asks_until_the_right_password_and_keeps_it_when_saved()
+    {
+        var path = Write(Folder(), "locked.pdf", CommandPdfs.Locked());
+        var view = new PdfView(new PdfViewSettings());
+        var window = new Window { Content = view, Width = 900, Height = 700 };
+        window.Show();
+        async Task Answer(string asked, string password)
+        {
+            await Until(() => window.OwnedWindows.Count > 0);
+            var dialog = window.OwnedWindows[0];
+            Assert.Contains(asked, Words(dialog));
+            dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = password;
+            Press(dialog, "Open");
+            await Until(() => !dialog.IsVisible);
+        }
+
+        var preparing = view.PrepareFile(path);
+        await Answer("locked.pdf is protected with a password.", "wrong");
+        await Answer("That password doesn't open locked.pdf.", "secret");
+        Assert.True(view.ShowPrepared((await preparing)!));
+        Assert.Equal(1, view.PageCount);
+
+        view.ApplyEdit(session => session.Rotate([0], 90));
+        Assert.True(await view.SaveAsync());
+        var saved = File.ReadAllBytes(path);
+        Assert.Null(PdfEditSession.TryOpen(saved, out _));
+        Assert.Equal([90], PdfEditSession.TryOpen(saved, out _, "secret")!.Pages.Select(page => page.Rotation));
+        // Printing is handed the pages without the protection.
+        Assert.False(PdfDocument.Load(view.UnprotectedBytesForPrinting()).IsEncrypted);
+        view.CloseDocument();
         window.Close();
     }
 }
