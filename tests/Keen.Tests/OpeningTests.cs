@@ -16,13 +16,19 @@ using CalraRix.Pdf.Viewer;
 namespace Keen.Tests;
 
 /// <summary>
+/// Run alone: these tests start and close Keen's windows, which keep the session, places and recent files in the one
+/// settings folder the tests share.
+/// </summary>
+[CollectionDefinition(nameof(OpeningTests), DisableParallelization = true)]
+public sealed class OpeningCollection;
+
+/// <summary>
 /// Every way a file reaches the window, as the program joins it: handed over (command line, a second start), dropped,
 /// many at once, and the session and places brought back; then the tab keys over what was opened.
 /// </summary>
-public class OpeningTests : IDisposable
+[Collection(nameof(OpeningTests))]
+public class OpeningTests
 {
-    /// <summary>The session each test's windows leave behind is not the next test's start.</summary>
-    public void Dispose() => LastSession.Remember([], null, on: false);
 
     private static string Folder() => Directory.CreateTempSubdirectory("keen-open-").FullName;
 
@@ -56,11 +62,14 @@ public class OpeningTests : IDisposable
         Assert.True(done());
     }
 
-    /// <summary>The dialog the window shows, once it is up; its words, and its buttons by what they say.</summary>
-    private static async Task<Window> Dialog(MainWindow window)
+    /// <summary>
+    /// The dialog the window shows saying <paramref name="saying"/>, once it is up (other tests, run alongside, may leave
+    /// a dialog of their own).
+    /// </summary>
+    private static async Task<Window> Dialog(Window window, string saying)
     {
-        await Until(() => window.OwnedWindows.Count > 0);
-        return window.OwnedWindows[0];
+        await Until(() => window.OwnedWindows.Any(dialog => Words(dialog).Contains(saying)));
+        return window.OwnedWindows.First(dialog => Words(dialog).Contains(saying));
     }
 
     private static string Words(Window dialog) =>
@@ -89,8 +98,7 @@ public class OpeningTests : IDisposable
 
         window.OpenFromElsewhere([a, b, notes, empty]);
 
-        var refused = await Dialog(window);
-        Assert.Contains("2 of 4", Words(refused));
+        var refused = await Dialog(window, "2 of 4");
         Assert.Contains("notes.pdf", Words(refused));
         Assert.Contains("empty.pdf", Words(refused));
         refused.Close();
@@ -113,10 +121,9 @@ public class OpeningTests : IDisposable
         var window = await Started();
 
         window.OpenFromElsewhere(files);
-        var asked = await Dialog(window);
-        Assert.Contains("21 documents", Words(asked));
+        var asked = await Dialog(window, "21 documents");
         Press(asked, "Cancel");
-        await Until(() => window.OwnedWindows.Count == 0);
+        await Until(() => !asked.IsVisible);
         Assert.Empty(Tabs(window));
 
         window.OpenFromElsewhere(files.Take(20).ToList());
@@ -209,8 +216,7 @@ public class OpeningTests : IDisposable
 
         var again = new MainWindow();
         again.Show();
-        var refused = await Dialog(again);
-        Assert.Contains("gone.pdf", Words(refused));
+        var refused = await Dialog(again, "gone.pdf");
         Assert.Contains("no longer where it was", Words(refused));
         refused.Close();
         await Until(() => again.View.FilePath == a && again.View.PageCount == 6);
@@ -233,12 +239,11 @@ public class OpeningTests : IDisposable
         Key(window, Avalonia.Input.Key.W, RawInputModifiers.Control);
         await Until(() => Tabs(window).Count == 1);
         var menu = (MenuFlyout)window.FindControl<SplitButton>("OpenSplitButton")!.Flyout!;
-        MenuItem Row(string name) => menu.Items.OfType<MenuItem>()
-            .Single(item => item.Header is Grid row && row.Children.OfType<TextBlock>().Single().Text == name);
+        MenuItem Row(string path) => menu.Items.OfType<MenuItem>().Single(item => ToolTip.GetTip(item) as string == path);
 
-        Row("b.pdf").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Row(b).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await Until(() => window.View.FilePath == b);
-        ((Grid)Row("a.pdf").Header!).Children.OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ((Grid)Row(a).Header!).Children.OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal([a], RecentFilesStore.Load().Pinned);
         menu.Items.OfType<MenuItem>().Single(item => item.Header as string == "Clear recent")
             .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
@@ -257,9 +262,7 @@ public class OpeningTests : IDisposable
         window.Show();
         async Task Answer(string asked, string password)
         {
-            await Until(() => window.OwnedWindows.Count > 0);
-            var dialog = window.OwnedWindows[0];
-            Assert.Contains(asked, Words(dialog));
+            var dialog = await Dialog(window, asked);
             dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = password;
             Press(dialog, "Open");
             await Until(() => !dialog.IsVisible);
