@@ -310,9 +310,101 @@ public partial class PdfView
         ShowPresentHint();
     }
 
-    /// <summary>Saves the document to a path, or says why it did not.</summary>
-    private Task<(bool Saved, SaveRefusal Refusal)> Save(string path, bool replaceChanged = false, bool unchecked_ = false)
+    /// <summary>
+    /// Saves the document to a path, or says why it did not. Over the file it was opened from, the file must still be
+    /// the one that was read, unless the reader chose to replace it. When the settings ask, every page of the written
+    /// copy is drawn and held against what was shown before the copy takes the file's place.
+    /// </summary>
+    private async Task<(bool Saved, SaveRefusal Refusal)> Save(string path, bool replaceChanged = false, bool unchecked_ = false)
     {
-        throw new NotImplementedException();
+        if (_edit is not { } edit || _pdf is not { } shown)
+        {
+            return (false, SaveRefusal.None);
+        }
+        if (IsOpenElsewhere?.Invoke(path) == true)
+        {
+            return (false, SaveRefusal.OpenElsewhere);
+        }
+
+        string name = Path.GetFileName(path);
+        // By its name too, so a file put in the opened one's place is still the opened one's to compare.
+        bool sameFile = _path is not null
+            && (Path.GetFullPath(_path) == Path.GetFullPath(path) || FileIdentity.Same(_path, path));
+        byte[]? expectedOnDisk = sameFile && !replaceChanged ? _onDisk : null;
+        bool checking = _settings.CheckSavesPageByPage && !unchecked_;
+        string? password = _password;
+        byte[]? baseline = _baseline;
+        string? baselinePassword = _baselinePassword;
+        var fromBaseline = FromBaseline(edit.Pages);
+        using var stop = new CancellationTokenSource();
+        using var finishNow = new CancellationTokenSource();
+        var progress = new Progress<(int Done, int Pages)>(p => ShowSaveProgress(name, p.Done, p.Pages));
+        byte[]? written = null;
+
+        BeginSaving(name, stop, finishNow, checking);
+        try
+        {
+            await Task.Run(() => edit.SaveTo(path, DateTimeOffset.Now, expectedOnDisk, bytes =>
+            {
+                written = bytes;
+                if (!checking)
+                {
+                    return;
+                }
+                var held = AsTheBaselineHadIt(bytes, password, fromBaseline);
+                var difference = SavedCopyCheck.FirstDifferenceAsync(PdfHelper.Shared, shown, bytes, password, progress,
+                    stop.Token, finishNow.Token, baseline, baselinePassword, held.From, held.Bytes).GetAwaiter().GetResult();
+                if (difference is not null)
+                {
+                    throw new SavedCopyDiffersException(difference, name, SavedCopyDiffersException.Keep(path, bytes));
+                }
+            }));
+        }
+        catch (OperationCanceledException)
+        {
+            PageLabel.Text = "Nothing was saved, and the file stays as it was.";
+            return (false, _saveElsewhere ? SaveRefusal.Elsewhere : SaveRefusal.None);
+        }
+        catch (FileChangedOnDiskException)
+        {
+            return (false, SaveRefusal.ChangedOnDisk);
+        }
+        catch (FileMissingOnDiskException)
+        {
+            return (false, SaveRefusal.MissingOnDisk);
+        }
+        catch (ReadOnlyFileException)
+        {
+            return (false, SaveRefusal.ReadOnly);
+        }
+        catch (PermissionsNotKeptException)
+        {
+            return (false, SaveRefusal.PermissionsNotKept);
+        }
+        catch (UnauthorizedAccessException)
+        {
+            PageLabel.Text = $"Keen cannot write in the folder of {name}.";
+            return (false, SaveRefusal.Elsewhere);
+        }
+        catch (IOException ex)
+        {
+            PageLabel.Text = ex.Message;
+            return (false, SaveRefusal.None);
+        }
+        finally
+        {
+            EndSaving();
+        }
+
+        _path = path;
+        _displayName = name;
+        _onDisk = FileFingerprint.OfFile(path);
+        TakeBaseline(written, password);
+        _recovery.Forget();
+        PageLabel.Text = $"Saved {name}.";
+        Saved?.Invoke(this, path);
+        UpdateTitle();
+        UpdateEditCommands();
+        return (true, SaveRefusal.None);
     }
 }

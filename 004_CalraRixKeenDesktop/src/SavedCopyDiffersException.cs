@@ -12,6 +12,14 @@ namespace CalraRix.Keen.Desktop;
 /// </remarks>
 internal sealed class SavedCopyDiffersException : IOException
 {
+    /// <summary>The copy written for <paramref name="name"/> drew a page otherwise, and was kept at <paramref name="kept"/>.</summary>
+    public SavedCopyDiffersException(PageDifference difference, string name, string? kept)
+        : base(Words(difference, name, kept))
+    {
+        Difference = difference;
+        Kept = kept;
+    }
+
     /// <summary>What the comparison found, page by page.</summary>
     public PageDifference Difference { get; }
 
