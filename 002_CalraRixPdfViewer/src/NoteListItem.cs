@@ -86,7 +86,7 @@ public sealed class NoteListItem
     public bool HasQuote => Quote is not null;
 
     /// <summary>True when the row has a note to show - HasQuote's twin.</summary>
-    public bool HasNote => Note is not null;
+    public bool HasNote => Note.Length > 0;
 
     /// <summary>True when the row has an About line to show.</summary>
     public bool HasAbout => About is not null;

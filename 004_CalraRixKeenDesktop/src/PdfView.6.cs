@@ -47,7 +47,7 @@ public partial class PdfView
             ApplyPageCursor();
         }
         // Any mark with a comment shows it, not only notes.
-        var commented = note?.Note != null ? note : null;
+        var commented = note?.Note.Length > 0 ? note : null;
         // The same mark as last time leaves the open tip alone, so moving within one mark does not
         // make it flicker.
         if (ReferenceEquals(commented, _tipFor))
@@ -85,7 +85,8 @@ public partial class PdfView
         var when = PdfDocumentInfo.ParseDate(a.ModifiedText)?.ToLocalTime()
             .ToString("d MMMM yyyy 'at' HH:mm");
 
-        return (a.Author, when) switch
+        // An author left unset reads as empty, and counts as none.
+        return (a.Author.Length > 0 ? a.Author : null, when) switch
         {
             (null, null) => null,
             (null, _) => when,
@@ -311,7 +312,7 @@ public partial class PdfView
             items.Add(MenuAction("Delete the note", () => DeleteAnnotation(page, a, "Note")));
             return;
         }
-        items.Add(MenuAction(a.Note == null ? "Add a note to the " + what + "…"
+        items.Add(MenuAction(a.Note.Length == 0 ? "Add a note to the " + what + "…"
             : "Change the " + what + "'s note…", () => EditNote(page, a)));
         items.Add(MenuAction("Delete the " + what, () => DeleteAnnotation(page, a, Capitalised(what))));
     }
