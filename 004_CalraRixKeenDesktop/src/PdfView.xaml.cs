@@ -878,6 +878,8 @@ public partial class PdfView
         _armed = null;
         ApplyPageCursor();
         ApplySignatureLayer();
+        // The keyboard comes to the document, so Enter and Esc reach the signature rather than the Sign button.
+        Focus();
         PageLabel.Text = "Drag to move, drag a corner to resize, Enter to apply, Esc to cancel.";
 
         return true;
