@@ -187,46 +187,7 @@ public partial class PdfView
     /// Opens a document too large to edit lightly for editing after all, with the memory it needs up to half of this
     /// computer's; the bar then says how that went.
     /// </summary>
-    private async Task TryEnterEdit(CancellationToken cancel)
-    {
-        // Captured before the await, so what comes back is compared with what was asked for.
-        var pdf = _pdf;
-        if (pdf is null || _edit is not null)
-        {
-            return;
-        }
-        var generation = _heavyGeneration;
-        var password = _password;
-        HeavyBarText.Text = "Opening it for editing. The rest of Keen keeps working meanwhile.";
-        var result = await Task.Run(() => PdfEditSession.OpenHeavy(pdf, password), cancel);
-        // A reload or a close while it opened makes this session one for a document no longer here.
-        if (generation != _heavyGeneration || pdf != _pdf)
-        {
-            Dispatcher.UIThread.Post(GiveMemoryBack, DispatcherPriority.Background);
-            return;
-        }
-        EditAnywayButton.IsVisible = false;
-        var session = result.Session;
-        // Page indices are shared between the engine and the pages drawn, so they must agree on the count.
-        if (session is not null && session.Pages.Count == _pages.Count)
-        {
-            _edit = session;
-            TakeBaseline(_pdf, _password);
-            BindPagesToEdit();
-            ShowReadOnlyBadge(null);
-            UpdateEditCommands();
-            LoadNavigation();
-            HeavyBarText.Text = HeavyWords.Editing(session.EstimatedMemory,
-                GC.GetGCMemoryInfo().TotalAvailableMemoryBytes);
-            return;
-        }
-        var tooLarge = result.TooLarge;
-        HeavyBarText.Text = tooLarge is not null && tooLarge.Kind == TooLargeKind.Computer
-            ? HeavyWords.PastHalf(tooLarge.Limit)
-            : session is not null
-                ? "Keen still cannot edit this file: the renderer and the engine disagree about its page count. Nothing in the file was changed."
-                : $"Keen still cannot edit this file: {result.DeclineReason}. Nothing in the file was changed.";
-    }
+    private Task TryEnterEdit(CancellationToken cancel) => EditAnyway();
 
     /// <summary>Keeps the unsaved work as a recovery copy, offered again if Keen stops before it is saved.</summary>
     private void KeepForRecovery()
@@ -306,105 +267,8 @@ public partial class PdfView
             return;
         }
         LayOutForPresenting();
-        ShowPresentedPage(index);
+        // The relayout queues a scroll back to the reading place behind it; the page is shown after that.
+        Dispatcher.UIThread.Post(() => ShowPresentedPage(index), DispatcherPriority.Background);
         ShowPresentHint();
-    }
-
-    /// <summary>
-    /// Saves the document to a path, or says why it did not. Over the file it was opened from, the file must still be
-    /// the one that was read, unless the reader chose to replace it. When the settings ask, every page of the written
-    /// copy is drawn and held against what was shown before the copy takes the file's place.
-    /// </summary>
-    private async Task<(bool Saved, SaveRefusal Refusal)> Save(string path, bool replaceChanged = false, bool unchecked_ = false)
-    {
-        if (_edit is not { } edit || _pdf is not { } shown)
-        {
-            return (false, SaveRefusal.None);
-        }
-        if (IsOpenElsewhere?.Invoke(path) == true)
-        {
-            return (false, SaveRefusal.OpenElsewhere);
-        }
-
-        string name = Path.GetFileName(path);
-        // By its name too, so a file put in the opened one's place is still the opened one's to compare.
-        bool sameFile = _path is not null
-            && (Path.GetFullPath(_path) == Path.GetFullPath(path) || FileIdentity.Same(_path, path));
-        byte[]? expectedOnDisk = sameFile && !replaceChanged ? _onDisk : null;
-        bool checking = _settings.CheckSavesPageByPage && !unchecked_;
-        string? password = _password;
-        byte[]? baseline = _baseline;
-        string? baselinePassword = _baselinePassword;
-        var fromBaseline = FromBaseline(edit.Pages);
-        using var stop = new CancellationTokenSource();
-        using var finishNow = new CancellationTokenSource();
-        var progress = new Progress<(int Done, int Pages)>(p => ShowSaveProgress(name, p.Done, p.Pages));
-        byte[]? written = null;
-
-        BeginSaving(name, stop, finishNow, checking);
-        try
-        {
-            await Task.Run(() => edit.SaveTo(path, DateTimeOffset.Now, expectedOnDisk, bytes =>
-            {
-                written = bytes;
-                if (!checking)
-                {
-                    return;
-                }
-                var held = AsTheBaselineHadIt(bytes, password, fromBaseline);
-                var difference = SavedCopyCheck.FirstDifferenceAsync(PdfHelper.Shared, shown, bytes, password, progress,
-                    stop.Token, finishNow.Token, baseline, baselinePassword, held.From, held.Bytes).GetAwaiter().GetResult();
-                if (difference is not null)
-                {
-                    throw new SavedCopyDiffersException(difference, name, SavedCopyDiffersException.Keep(path, bytes));
-                }
-            }));
-        }
-        catch (OperationCanceledException)
-        {
-            PageLabel.Text = "Nothing was saved, and the file stays as it was.";
-            return (false, _saveElsewhere ? SaveRefusal.Elsewhere : SaveRefusal.None);
-        }
-        catch (FileChangedOnDiskException)
-        {
-            return (false, SaveRefusal.ChangedOnDisk);
-        }
-        catch (FileMissingOnDiskException)
-        {
-            return (false, SaveRefusal.MissingOnDisk);
-        }
-        catch (ReadOnlyFileException)
-        {
-            return (false, SaveRefusal.ReadOnly);
-        }
-        catch (PermissionsNotKeptException)
-        {
-            return (false, SaveRefusal.PermissionsNotKept);
-        }
-        catch (UnauthorizedAccessException)
-        {
-            PageLabel.Text = $"Keen cannot write in the folder of {name}.";
-            return (false, SaveRefusal.Elsewhere);
-        }
-        catch (IOException ex)
-        {
-            PageLabel.Text = ex.Message;
-            return (false, SaveRefusal.None);
-        }
-        finally
-        {
-            EndSaving();
-        }
-
-        _path = path;
-        _displayName = name;
-        _onDisk = FileFingerprint.OfFile(path);
-        TakeBaseline(written, password);
-        _recovery.Forget();
-        PageLabel.Text = $"Saved {name}.";
-        Saved?.Invoke(this, path);
-        UpdateTitle();
-        UpdateEditCommands();
-        return (true, SaveRefusal.None);
     }
 }

@@ -12,19 +12,19 @@ namespace CalraRix.Keen.Desktop;
 /// </remarks>
 internal sealed class SavedCopyDiffersException : IOException
 {
-    /// <summary>The copy written for <paramref name="name"/> drew a page otherwise, and was kept at <paramref name="kept"/>.</summary>
+    /// <summary>What the comparison found, page by page.</summary>
+    public PageDifference Difference { get; }
+
+    /// <summary>Where the copy that did not match was kept, if it could be.</summary>
+    public string? Kept { get; }
+
+    /// <summary>What the comparison found for <paramref name="name"/>, and where the copy went, if it was kept.</summary>
     public SavedCopyDiffersException(PageDifference difference, string name, string? kept)
         : base(Words(difference, name, kept))
     {
         Difference = difference;
         Kept = kept;
     }
-
-    /// <summary>What the comparison found, page by page.</summary>
-    public PageDifference Difference { get; }
-
-    /// <summary>Where the copy that did not match was kept, if it could be.</summary>
-    public string? Kept { get; }
 
     /// <summary>The message names what was compared, and where the copy went.</summary>
     private static string Words(PageDifference difference, string name, string? kept) =>
