@@ -171,6 +171,9 @@ public partial class PdfView : UserControl
     /// </summary>
     private void StartSelecting(TextPoint at, PointerPressedEventArgs e)
     {
+        // The press is handled before it could move the keyboard here, so Ctrl+C and Ctrl+A would
+        // otherwise stay with the search box.
+        Focus();
         if (e.ClickCount == 2)
         {
             var (start, end) = _renderer.WordAt(at.Page, at.Index);
