@@ -23,9 +23,9 @@ public sealed class HelperTests
         "<< /Title (Helper test) /Author (CalraRix) >>",
     ], "/Info 8 0 R");
 
-    private static string Stream(string text) => $"<< /Length {text.Length} >>\nstream\n{text}\nendstream";
+    internal static string Stream(string text) => $"<< /Length {text.Length} >>\nstream\n{text}\nendstream";
 
-    private static byte[] Write(IReadOnlyList<string> objects, string trailerExtra)
+    internal static byte[] Write(IReadOnlyList<string> objects, string trailerExtra)
     {
         var pdf = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
