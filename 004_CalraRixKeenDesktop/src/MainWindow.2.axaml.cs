@@ -198,7 +198,12 @@ public partial class MainWindow : Window
         View.Search(picked.Word, _searchOptions);
     }
 
-    private void OnSearchLostFocus(object? sender, RoutedEventArgs e) => CloseSuggestions();
+    private void OnSearchLostFocus(object? sender, RoutedEventArgs e)
+    {
+        // A press on a suggestion takes the keyboard into the list; the list stays for its tap.
+        if (!SearchSuggestions.IsKeyboardFocusWithin)
+            CloseSuggestions();
+    }
 
     private void CloseSuggestions()
     {

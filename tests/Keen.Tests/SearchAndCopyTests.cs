@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -68,6 +69,34 @@ public class SearchAndCopyTests
 
         await Until(() => window.View.Status?.StartsWith("Copied") == true);
         Assert.Equal("Page 2", await window.Clipboard!.TryGetTextAsync());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_suggestion_offered_while_typing_is_searched_for_when_clicked()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("keen-search-").FullName, "three.pdf");
+        File.WriteAllBytes(path, CommandPdfs.Pages(3, 300, 100));
+        var window = new MainWindow([path]);
+        window.Show();
+        await Until(() => window.View.PageCount == 3);
+
+        window.FindControl<TextBox>("SearchBox")!.Focus();
+        window.KeyTextInput("pa");
+        var popup = window.FindControl<Popup>("SuggestionPopup")!;
+        // Until the list is laid out under the pill.
+        await Until(() => popup.IsOpen && popup.Child!.TranslatePoint(default, window)?.Y > 0);
+
+        // The press moves the keyboard into the list; the word is still taken on the release.
+        var item = popup.Child!.GetVisualDescendants().OfType<ListBoxItem>().Single();
+        var root = TopLevel.GetTopLevel(item)!;
+        var middle = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), root)!.Value;
+        root.MouseDown(middle, MouseButton.Left, RawInputModifiers.None);
+        root.MouseUp(middle, MouseButton.Left, RawInputModifiers.None);
+
+        await Until(() => window.View.SearchSummary == "1 of 3");
+        Assert.Equal("Page", window.View.SearchQuery);
+        Assert.False(popup.IsOpen);
         window.Close();
     }
 
