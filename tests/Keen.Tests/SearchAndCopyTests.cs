@@ -31,6 +31,14 @@ public class SearchAndCopyTests
         }
     }
 
+    /// <summary>The tab closed first (Ctrl+W), so the next window started is not handed this one's file to reopen.</summary>
+    private static void Closed(MainWindow window)
+    {
+        window.KeyPress(Key.W, RawInputModifiers.Control, PhysicalKey.W, null);
+        Assert.Equal(0, window.View.PageCount);
+        window.Close();
+    }
+
     [AvaloniaFact]
     public async Task A_search_steps_over_every_page_and_a_passage_dragged_over_after_it_is_copied()
     {
@@ -69,7 +77,7 @@ public class SearchAndCopyTests
 
         await Until(() => window.View.Status?.StartsWith("Copied") == true);
         Assert.Equal("Page 2", await window.Clipboard!.TryGetTextAsync());
-        window.Close();
+        Closed(window);
     }
 
     [AvaloniaFact]
@@ -97,7 +105,7 @@ public class SearchAndCopyTests
         await Until(() => window.View.SearchSummary == "1 of 3");
         Assert.Equal("Page", window.View.SearchQuery);
         Assert.False(popup.IsOpen);
-        window.Close();
+        Closed(window);
     }
 
     [AvaloniaFact]
