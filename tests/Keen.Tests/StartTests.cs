@@ -8,6 +8,8 @@ using Avalonia.Headless.XUnit;
 using CalraRix.Keen.Desktop;
 
 [assembly: AvaloniaTestApplication(typeof(Keen.Tests.TestApp))]
+// Each test sets up its own headless app; set up side by side they race for the platform's shared parts.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Keen.Tests;
 
