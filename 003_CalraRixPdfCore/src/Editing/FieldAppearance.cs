@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using CalraRix.Pdf.Core.Fonts;
 
@@ -235,6 +234,5 @@ internal static class FieldAppearance
         return string.Join(' ', components.Select(N)) + " " + (stroke ? op.ToUpperInvariant() : op);
     }
 
-    private static string N(double value) =>
-        Math.Round(value, 4).ToString("0.####", CultureInfo.InvariantCulture);
+    private static string N(double value) => MarkupAppearance.Number(value);
 }

@@ -161,7 +161,7 @@ internal static class MarkupAppearance
     private static string Colour(MarkupColour c) =>
         $"{Number(c.R)} {Number(c.G)} {Number(c.B)}";
 
-    private static string Number(double value) =>
+    internal static string Number(double value) =>
         Math.Round(value, 4).ToString("0.####", CultureInfo.InvariantCulture);
 
     private static readonly PdfName ExtGState = new("ExtGState");

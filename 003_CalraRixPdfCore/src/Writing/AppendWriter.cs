@@ -77,8 +77,8 @@ internal static class AppendWriter
         var trailer = new PdfDictionary();
         trailer.Set(PdfName.Size, new PdfInteger(size));
         trailer.Set(PdfName.Prev, new PdfInteger(basis.StartXref));
-        CopyIfPresent(document.Trailer, trailer, PdfName.Root);
-        CopyIfPresent(document.Trailer, trailer, Info);
+        PdfWriter.CopyIfPresent(document.Trailer, trailer, PdfName.Root);
+        PdfWriter.CopyIfPresent(document.Trailer, trailer, Info);
         // The original identifier is kept: its first part is part of the key of an R2-R4 protected file.
         if (basis.Id is not null)
         {
@@ -186,13 +186,5 @@ internal static class AppendWriter
         serializer.WriteAscii($"{self} 0 obj\n");
         serializer.WriteObject(stream);
         serializer.WriteAscii("\nendobj");
-    }
-
-    private static void CopyIfPresent(PdfDictionary source, PdfDictionary target, PdfName key)
-    {
-        if (source.Get(key) is { } value)
-        {
-            target.Set(key, value);
-        }
     }
 }

@@ -46,13 +46,13 @@ public sealed class PdfWriter
         int encryptNumber = -1;
         if (protect && document.Protection is { } protection)
         {
-            // Only the copy being written is encrypted; the document keeps its plain objects.
+            // Only the copy being written is encrypted; the document keeps its plain objects. The copy is
+            // sorted, so that objects, and so their offsets, are written in number order.
             var encrypted = DocumentEncryptor.Encrypted(objects, protection.Handler, protection.EncryptMetadata);
 
             // An /Encrypt dictionary is the only thing in the file that must not itself be encrypted, and it
             // is added only for the save.
             encryptNumber = encrypted.Count == 0 ? 1 : encrypted.Keys.Max() + 1;
-            // Sorted so that objects, and so their offsets, are written in number order.
             encrypted[encryptNumber] = new PdfIndirectObject(encryptNumber, 0, protection.Dictionary);
             objects = encrypted;
         }
@@ -373,7 +373,7 @@ public sealed class PdfWriter
         return trailer;
     }
 
-    private static void CopyIfPresent(PdfDictionary source, PdfDictionary target, PdfName key)
+    internal static void CopyIfPresent(PdfDictionary source, PdfDictionary target, PdfName key)
     {
         PdfObject? value = source.Get(key);
         if (value is not null)
