@@ -273,6 +273,9 @@ public class MarkupAndSavingTests
         Assert.True(recovered.IsDirty);
         Assert.Equal(path, recovered.FilePath);
         Assert.Equal([180], PdfEditSession.TryOpen(recovered.DocumentBytes!, out _)!.Pages.Select(p => p.Rotation));
+        // Closed, the document takes its copy with it, so no later start finds it.
+        recovered.CloseDocument();
+        Assert.DoesNotContain(Recovery.OnDisk(), k => k.OriginalPath == path);
         again.Close();
         window.Close();
     }
