@@ -78,7 +78,11 @@ public partial class PdfView
             PageLabel.Text = $"Not saved: stopped. {name} is as it was.";
             return (false, SaveRefusal.None);
         }
-        catch (UnauthorizedAccessException)
+        catch (PermissionsNotKeptException)
+        {
+            return (false, SaveRefusal.PermissionsNotKept);
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or ReadOnlyFileException)
         {
             // The folder takes no new file, so the save has to go somewhere else.
             return (false, SaveRefusal.Elsewhere);
