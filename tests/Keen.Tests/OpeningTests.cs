@@ -49,6 +49,13 @@ public class OpeningTests
         return window;
     }
 
+    /// <summary>Closes a window and forgets the session it kept, so no later window of any test starts with it.</summary>
+    private static void Closed(MainWindow window)
+    {
+        window.Close();
+        LastSession.Remember([], null, on: false);
+    }
+
     private static List<DocumentTab> Tabs(MainWindow window) =>
         ((IEnumerable<DocumentTab>)window.FindControl<ItemsControl>("TabsList")!.ItemsSource!).ToList();
 
@@ -109,7 +116,7 @@ public class OpeningTests
         window.OpenFromElsewhere([Path.Combine(folder, ".", "a.pdf")]);
         await Until(() => window.View.FilePath == a);
         Assert.Equal(2, Tabs(window).Count);
-        window.Close();
+        Closed(window);
     }
 
     [AvaloniaFact]
@@ -128,7 +135,7 @@ public class OpeningTests
 
         window.OpenFromElsewhere(files.Take(20).ToList());
         await Until(() => Tabs(window).Count == 20);
-        window.Close();
+        Closed(window);
     }
 
     [AvaloniaFact]
@@ -152,7 +159,7 @@ public class OpeningTests
         Drop(file!, dir!);
         await Until(() => window.View.FilePath == a);
         Assert.Single(Tabs(window));
-        window.Close();
+        Closed(window);
     }
 
     [AvaloniaFact]
@@ -192,7 +199,7 @@ public class OpeningTests
         Key(window, Avalonia.Input.Key.W, RawInputModifiers.Control);
         await Until(() => Tabs(window).Count == 2);
         Assert.Equal("b.pdf", Front());
-        window.Close();
+        Closed(window);
     }
 
     [AvaloniaFact]
@@ -216,6 +223,10 @@ public class OpeningTests
 
         var again = new MainWindow();
         again.Show();
+        // Work another test left unsaved is asked about before the session opens: it is left for later.
+        await Until(() => again.OwnedWindows.Any(dialog => Words(dialog) is var words && (words.Contains("gone.pdf") || words.Contains("without saving"))));
+        if (again.OwnedWindows.FirstOrDefault(dialog => Words(dialog).Contains("without saving")) is { } leftover)
+            Press(leftover, "Later");
         var refused = await Dialog(again, "gone.pdf");
         Assert.Contains("no longer where it was", Words(refused));
         refused.Close();
@@ -223,7 +234,7 @@ public class OpeningTests
         Assert.Single(Tabs(again));
         Assert.Equal(PageSpread.Two, again.View.Spread);
         await Until(() => again.View.CurrentPageIndex >= 4);
-        again.Close();
+        Closed(again);
         other.Close();
     }
 
@@ -250,7 +261,7 @@ public class OpeningTests
         Assert.Equal([a], RecentFilesStore.Load().Pinned);
         Assert.Empty(RecentFilesStore.Load().Recent);
         RecentFilesStore.Unpin(a);
-        window.Close();
+        Closed(window);
     }
 
     [AvaloniaFact]
