@@ -149,6 +149,7 @@ public partial class PdfView
     public void CloseDocument()
     {
         RememberWhereWeWere();
+        _placeOnShow = null;
         ClearSearch();
         EndTyping(keep: false);
         CancelPendingSignature();
@@ -201,6 +202,12 @@ public partial class PdfView
     /// <summary>Remembers where in the file the reader is, and how it is shown, for the next time it is opened.</summary>
     private void RememberWhereWeWere()
     {
+        if (_path is not null && _placeOnShow is { } waiting)
+        {
+            // Never shown since it was opened: the place it was opened at still stands.
+            _settings.RememberPlace(_path, new ReadingView(waiting, _zoom.Mode, _zoom.Percent, _spread));
+            return;
+        }
         if (_path is null || _pages.Count == 0 || Scroll is null
             || PageViewport.At(PagesList, Scroll, _pages, 0, _spread) is not { } place)
         {
@@ -241,6 +248,9 @@ public partial class PdfView
         UseSpread(_settings.StartSpread);
     }
 
+    /// <summary>Where a file opened behind another goes back to once it is shown (<see cref="Activate"/>).</summary>
+    private ReadingPosition? _placeOnShow;
+
     /// <summary>
     /// Scrolls back to where the file was left, once its pages are laid out at the zoom just restored; unless another
     /// file has taken its place meanwhile.
@@ -251,6 +261,12 @@ public partial class PdfView
         {
             if (_path != path || Scroll is null || _pages.Count == 0)
             {
+                return;
+            }
+            if (!IsEffectivelyVisible)
+            {
+                // Another file was brought in front first: this one goes back to its place when it is shown.
+                _placeOnShow = place;
                 return;
             }
             PageViewport.ScrollToPlace(PagesList, Scroll, _pages, place, _spread);

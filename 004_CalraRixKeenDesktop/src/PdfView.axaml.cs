@@ -250,7 +250,8 @@ public partial class PdfView : UserControl
         // offsets that UpdateCurrentPage depends on.
         int current = _currentPage?.Index ?? 0;
         LayOutForPresenting();
-        ShowPresentedPage(current);
+        // As in GoToPage: the relayout queues a scroll back to the reading place, and the page is shown after it.
+        Dispatcher.UIThread.Post(() => ShowPresentedPage(current), DispatcherPriority.Background);
     }
 
     public void SetSpread(PageSpread spread) => SetSpread(spread, true);

@@ -582,6 +582,11 @@ public partial class PdfView : UserControl
         }
         RepaintOverlays();
         UpdateCurrentPage();
+        if (_placeOnShow is { } place)
+        {
+            _placeOnShow = null;
+            RestoreScroll(_path, place);
+        }
     }
 
     public void FinishEditing()

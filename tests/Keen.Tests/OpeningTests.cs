@@ -184,12 +184,16 @@ public class OpeningTests
     {
         var folder = Folder();
         var window = await Started();
-        window.OpenFromElsewhere(new[] { "a", "b", "c" }.Select(n => Write(folder, n + ".pdf", CommandPdfs.Pages(1))).ToList());
+        var a = Write(folder, "a.pdf", CommandPdfs.Pages(6));
+        ReadingPositionsStore.Remember(a, new ReadingView(new ReadingPosition(4, 0), ZoomMode.FitWidth, 0));
+        window.OpenFromElsewhere([a, .. new[] { "b", "c" }.Select(n => Write(folder, n + ".pdf", CommandPdfs.Pages(1)))]);
         await Until(() => Tabs(window).Count == 3 && window.View.FilePath!.EndsWith("c.pdf"));
         string Front() => Path.GetFileName(window.View.FilePath)!;
 
+        // The first file, opened behind the others, is at its place once shown.
         Key(window, Avalonia.Input.Key.Tab, RawInputModifiers.Control);
         Assert.Equal("a.pdf", Front());
+        await Until(() => window.View.CurrentPageIndex == 4);
         Key(window, Avalonia.Input.Key.PageUp, RawInputModifiers.Control);
         Assert.Equal("c.pdf", Front());
         Key(window, Avalonia.Input.Key.D2, RawInputModifiers.Control);
@@ -207,13 +211,16 @@ public class OpeningTests
     {
         var folder = Folder();
         var a = Write(folder, "a.pdf", CommandPdfs.Pages(6));
+        var b = Write(folder, "b.pdf", CommandPdfs.Pages(2));
         var gone = Write(folder, "gone.pdf", CommandPdfs.Pages(1));
         var window = await Started();
-        window.OpenFromElsewhere([gone, a]);
-        await Until(() => Tabs(window).Count == 2 && window.View.FilePath == a && window.View.PageCount == 6);
+        window.OpenFromElsewhere([gone, a, b]);
+        await Until(() => Tabs(window).Count == 3 && window.View.FilePath == b);
+        Key(window, Avalonia.Input.Key.D2, RawInputModifiers.Control);
         window.View.SetSpread(PageSpread.Two);
         Key(window, Avalonia.Input.Key.End);
         await Until(() => window.View.CurrentPageIndex >= 4);
+        Key(window, Avalonia.Input.Key.D3, RawInputModifiers.Control);
         // Another window stays up meanwhile: with the last one closed the app would shut down.
         var other = new Window();
         other.Show();
@@ -230,8 +237,10 @@ public class OpeningTests
         var refused = await Dialog(again, "gone.pdf");
         Assert.Contains("no longer where it was", Words(refused));
         refused.Close();
-        await Until(() => again.View.FilePath == a && again.View.PageCount == 6);
-        Assert.Single(Tabs(again));
+        // The file in front comes back in front; the one opened behind it goes back to its place when shown.
+        await Until(() => Tabs(again).Count == 2 && again.View.FilePath == b);
+        Key(again, Avalonia.Input.Key.D1, RawInputModifiers.Control);
+        Assert.Equal(a, again.View.FilePath);
         Assert.Equal(PageSpread.Two, again.View.Spread);
         await Until(() => again.View.CurrentPageIndex >= 4);
         Closed(again);
