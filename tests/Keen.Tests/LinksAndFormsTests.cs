@@ -202,6 +202,8 @@ public class LinksAndFormsTests
 
         view.ClearForm();
         Assert.Equal("Form cleared: 3 fields emptied. Ctrl+Z puts them back.", view.Status);
+        // The clearing is left unsaved: closed, the document takes its recovery copy with it, so no later window is offered it.
+        view.CloseDocument();
         window.Close();
     }
 }

@@ -20,12 +20,12 @@ namespace Keen.Tests;
 /// </summary>
 public class SearchAndCopyTests
 {
-    private static async Task Until(Func<bool> done)
+    private static async Task Until(Func<bool> done, [CallerLineNumber] int line = 0)
     {
         var waited = System.Diagnostics.Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(30), "waited too long");
+            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(30), $"waited too long (line {line})");
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
@@ -123,6 +123,8 @@ public class SearchAndCopyTests
 
         await Until(() => view.Status == "Whoever made this document set it so its content cannot be copied.");
         Assert.Equal("before", await window.Clipboard.TryGetTextAsync());
+        // Closed, the document takes its recovery copy with it, so no later window is offered it.
+        view.CloseDocument();
         window.Close();
     }
 
