@@ -14,6 +14,8 @@ using CalraRix.Pdf.Core.Editing;
 using CalraRix.Pdf.Viewer;
 using SkiaSharp;
 
+using static Keen.Tests.ViewHarness;
+
 namespace Keen.Tests;
 
 /// <summary>
@@ -49,44 +51,6 @@ public class MarkupAndSavingTests
         return Encoding.Latin1.GetBytes(pdf.ToString());
     }
 
-    private static async Task<(Window Window, PdfView View, string Path)> Shown(byte[] pdf, string author = "")
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("keen-mark-").FullName, "doc.pdf");
-        File.WriteAllBytes(path, pdf);
-        var view = new PdfView(new PdfViewSettings { StartSpread = PageSpread.One, NoteAuthor = author });
-        var window = new Window { Content = view, Width = 900, Height = 700 };
-        window.Show();
-        Assert.True(view.ShowPrepared((await view.PrepareFile(path))!));
-        Settle();
-        return (window, view, path);
-    }
-
-    private static void Settle()
-    {
-        for (var i = 0; i < 3; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        }
-    }
-
-    /// <summary>Where a point in PDF points on the page lies in the window, once the helper has drawn the page.</summary>
-    private static async Task<Point> At(Window window, PdfView view, double x, double y)
-    {
-        var list = view.FindControl<ListBox>("PagesList")!;
-        for (var tries = 0; ; tries++)
-        {
-            var image = list.ContainerFromIndex(0)?.GetVisualDescendants().OfType<Image>().First();
-            if (image is { Bounds.Height: > 0 } || tries == 200)
-            {
-                var size = image!.Bounds.Size;
-                return image.TranslatePoint(new Point(x / 612 * size.Width, (792 - y) / 792 * size.Height), window)!.Value;
-            }
-            await Task.Delay(25);
-            Settle();
-        }
-    }
-
     /// <summary>Drags across a line of text, from just before its first letter to past its last.</summary>
     /// <summary>Drags across a line of text, from just before its first letter to past its last; again until the
     /// page's text has come back from the helper after an edit and there is something selected.</summary>
@@ -96,8 +60,8 @@ public class MarkupAndSavingTests
         for (var tries = 0; tries < 200 && selection.GetValue(view) is not TextSelection { IsEmpty: false }; tries++)
         {
             await Task.Delay(25);
-            var from = await At(window, view, 70, y + 6);
-            var to = await At(window, view, 260, y + 6);
+            var from = await At(window, view, 0, 70, y + 6);
+            var to = await At(window, view, 0, 260, y + 6);
             window.MouseMove(from);
             window.MouseDown(from, MouseButton.Left);
             window.MouseMove(to, RawInputModifiers.LeftMouseButton);
@@ -109,7 +73,7 @@ public class MarkupAndSavingTests
     /// <summary>Right-clicks a page point and picks from the text menu it opens, down the given items.</summary>
     private static async Task Choose(Window window, PdfView view, double x, double y, params string[] path)
     {
-        var at = await At(window, view, x, y);
+        var at = await At(window, view, 0, x, y);
         window.MouseMove(at);
         window.MouseDown(at, MouseButton.Right);
         window.MouseUp(at, MouseButton.Right);
@@ -154,9 +118,6 @@ public class MarkupAndSavingTests
         dialog.GetVisualDescendants().OfType<TextBox>().Single().Text = text;
         Press(dialog, confirm);
     }
-
-    private static bool Key(PdfView view, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
-        view.HandleKey(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
 
     private static IReadOnlyList<PageAnnotation> Saved(string path) =>
         PdfEditSession.TryOpen(File.ReadAllBytes(path), out _)!.AnnotationsOn(0);
@@ -211,7 +172,7 @@ public class MarkupAndSavingTests
         }
 
         view.ArmSignature("me", picture);
-        var at = await At(window, view, 300, 400);
+        var at = await At(window, view, 0, 300, 400);
         window.MouseMove(at);
         window.MouseDown(at, MouseButton.Left);
         window.MouseUp(at, MouseButton.Left);
