@@ -118,10 +118,14 @@ public class SearchAndCopyTests
         await Until(() => view.PageCount == 1);
         await window.Clipboard!.SetTextAsync("before");
 
-        Assert.True(view.HandleKey(new KeyEventArgs { Key = Key.A, KeyModifiers = KeyModifiers.Control }));
-        Assert.True(view.HandleKey(new KeyEventArgs { Key = Key.C, KeyModifiers = KeyModifiers.Control }));
-
-        await Until(() => view.Status == "Whoever made this document set it so its content cannot be copied.");
+        // Again until the page's text has come back from the helper: before that Ctrl+A has nothing to select, and
+        // copying nothing leaves the status line as it was.
+        await Until(() =>
+        {
+            Assert.True(view.HandleKey(new KeyEventArgs { Key = Key.A, KeyModifiers = KeyModifiers.Control }));
+            Assert.True(view.HandleKey(new KeyEventArgs { Key = Key.C, KeyModifiers = KeyModifiers.Control }));
+            return view.Status == "Whoever made this document set it so its content cannot be copied.";
+        });
         Assert.Equal("before", await window.Clipboard.TryGetTextAsync());
         // Closed, the document takes its recovery copy with it, so no later window is offered it.
         view.CloseDocument();
