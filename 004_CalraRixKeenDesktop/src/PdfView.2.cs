@@ -289,7 +289,7 @@ public partial class PdfView : UserControl
             var shortcut = _keyWindow?.KeyTextFor(action) ?? "";
             var item = PageMenuButton.Make(label, iconPath,
                 string.IsNullOrEmpty(shortcut) ? "" : $"  {shortcut}",
-                enabled, click);
+                enabled, (s, e) => { _pageMenu.Hide(); click(s, e); });
             made.Add(item);
             return item.Button;
         }
@@ -297,7 +297,7 @@ public partial class PdfView : UserControl
         Button AddPlain(string label, string iconPath, bool enabled,
             EventHandler<RoutedEventArgs> click)
         {
-            var item = PageMenuButton.Make(label, iconPath, "", enabled, click);
+            var item = PageMenuButton.Make(label, iconPath, "", enabled, (s, e) => { _pageMenu.Hide(); click(s, e); });
             made.Add(item);
             return item.Button;
         }

@@ -101,7 +101,8 @@ public partial class PdfView
         _path = path;
         _displayName = name;
         _onDisk = FileFingerprint.OfFile(path);
-        TakeBaseline(FileBytes.Read(path), password);
+        _pdf = FileBytes.Read(path);
+        TakeBaseline(_pdf, password);
         _recovery.Forget();
         PageLabel.Text = $"Saved {name}";
         Saved?.Invoke(this, path);

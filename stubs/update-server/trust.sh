@@ -13,7 +13,7 @@ if [ "${1:-}" = "--undo" ]; then
     grep -vx "$HOSTS_LINE" /etc/hosts > /tmp/hosts.$$ || true
     cat /tmp/hosts.$$ > /etc/hosts && rm -f /tmp/hosts.$$
     rm -f "$TRUSTED"
-    update-ca-certificates > /dev/null
+    update-ca-certificates --fresh > /dev/null
     exit 0
 fi
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -66,7 +67,11 @@ public class PageOperationsTests
 
         // Pages 2 and 4 picked in the rail, as Ctrl+click picks them.
         Select(rail, 1, 3);
+        // The menu open as a right-click leaves it: a command chosen in it closes it.
+        var menu = (Flyout)typeof(PdfView).GetField("_pageMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view)!;
+        menu.ShowAt(rail);
         Click(view, "Rotate right");
+        Assert.False(menu.IsOpen);
         Click(view, "Duplicate");
         // The selection follows its pages: now 2 and 5 of 7; the blank page goes after the last of them.
         Click(view, "Insert a blank page after page 5");
@@ -75,6 +80,8 @@ public class PageOperationsTests
 
         Assert.True(await view.SaveAsync());
         Assert.Equal([(100d, 0), (110, 90), (120, 0), (130, 90), (130, 90), (140, 0)], Read(File.ReadAllBytes(path)));
+        // The properties dialog reads the saved file, not the bytes from before the save.
+        Assert.Equal(File.ReadAllBytes(path), view.DocumentBytes);
         window.Close();
     }
 
