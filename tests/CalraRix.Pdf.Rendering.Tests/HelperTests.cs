@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.Text;
+using CalraRix.Pdf.Core.Tests;
 using CalraRix.Pdf.Rendering.Helper;
 
 namespace CalraRix.Pdf.Rendering.Tests;
@@ -11,7 +11,7 @@ namespace CalraRix.Pdf.Rendering.Tests;
 public sealed class HelperTests
 {
     /// <summary>A4-ish first page with a line of text, and a smaller second page.</summary>
-    private static byte[] TwoPages() => Write(
+    private static byte[] TwoPages() => TestPdfs.Write(
     [
         "<< /Type /Catalog /Pages 2 0 R >>",
         "<< /Type /Pages /Kids [4 0 R 6 0 R] /Count 2 >>",
@@ -21,25 +21,9 @@ public sealed class HelperTests
         "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 400] /Resources << /Font << /F1 3 0 R >> >> /Contents 7 0 R >>",
         Stream("BT /F1 18 Tf 20 300 Td (Second page) Tj ET"),
         "<< /Title (Helper test) /Author (CalraRix) >>",
-    ], "/Info 8 0 R");
+    ], trailerExtra: "/Info 8 0 R ");
 
     internal static string Stream(string text) => $"<< /Length {text.Length} >>\nstream\n{text}\nendstream";
-
-    internal static byte[] Write(IReadOnlyList<string> objects, string trailerExtra)
-    {
-        var pdf = new StringBuilder("%PDF-1.7\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R {trailerExtra} >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.Latin1.GetBytes(pdf.ToString());
-    }
 
     /// <summary>Made with qpdf: one page, user password "keen", AES-256.</summary>
     private static byte[] Protected() =>

@@ -1,3 +1,4 @@
+using CalraRix.Pdf.Core.Tests;
 using CalraRix.Pdf.Viewer;
 
 namespace CalraRix.Pdf.Rendering.Tests;
@@ -31,7 +32,7 @@ public sealed class SearchAndSelectionTests
             objects.Add(HelperTests.Stream($"BT /F1 18 Tf 24 TL 72 720 Td {text} ET"));
         }
         var renderer = new PageRenderer();
-        renderer.Open(HelperTests.Write(objects, ""), null, 612, PageTexts.Length);
+        renderer.Open(TestPdfs.Write(objects), null, 612, PageTexts.Length);
         return renderer;
     }
 

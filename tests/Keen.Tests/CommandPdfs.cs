@@ -1,6 +1,6 @@
 using CalraRix.Keen.Desktop;
+using CalraRix.Pdf.Core.Tests;
 using System.Runtime.CompilerServices;
-using System.Text;
 
 namespace Keen.Tests;
 
@@ -31,24 +31,7 @@ internal static class CommandPdfs
             objects.Add($"<< {info} >>");
         }
 
-        var pdf = new StringBuilder("%PDF-1.7\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets)
-        {
-            pdf.Append($"{offset:D10} 00000 n \n");
-        }
-
-        var infoEntry = info is null ? "" : $"/Info {objects.Count} 0 R ";
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R {infoEntry}>>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.Latin1.GetBytes(pdf.ToString());
+        return TestPdfs.Write(objects, trailerExtra: info is null ? "" : $"/Info {objects.Count} 0 R ");
     }
 
     /// <summary>

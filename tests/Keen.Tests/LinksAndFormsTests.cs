@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -11,6 +10,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CalraRix.Keen.Desktop;
+using CalraRix.Pdf.Core.Tests;
 using CalraRix.Pdf.Core.Editing;
 using CalraRix.Pdf.Viewer;
 
@@ -37,22 +37,6 @@ public class LinksAndFormsTests
         Font,
     ];
 
-    private static byte[] Write(IReadOnlyList<string> objects)
-    {
-        var pdf = new StringBuilder("%PDF-1.7\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.Latin1.GetBytes(pdf.ToString());
-    }
-
     private static void Click(Window window, Point point)
     {
         window.MouseMove(point);
@@ -71,7 +55,7 @@ public class LinksAndFormsTests
     [AvaloniaFact]
     public async Task A_click_on_a_link_follows_it_back_returns_and_a_web_link_asks_first()
     {
-        var (window, view, _) = await Shown(Write(ThreePages("",
+        var (window, view, _) = await Shown(TestPdfs.Write(ThreePages("",
             "<< /Type /Annot /Subtype /Link /Rect [100 700 300 740] /Dest [5 0 R /XYZ 0 792 0] >> " +
             "<< /Type /Annot /Subtype /Link /Rect [100 600 300 640] /A << /S /URI /URI (https://example.org/) >> >> " +
             "<< /Type /Annot /Subtype /Link /Rect [100 500 300 540] /A << /S /Launch /F (x.exe) >> >>")));
@@ -101,7 +85,7 @@ public class LinksAndFormsTests
         objects.Add("<< /Type /Outlines /First 8 0 R /Last 8 0 R /Count 2 >>");
         objects.Add("<< /Title (Intro) /Parent 7 0 R /First 9 0 R /Last 9 0 R /Count 1 /F 2 /Dest [3 0 R /Fit] >>");
         objects.Add("<< /Title (Three) /Parent 8 0 R /F 1 /Dest [5 0 R /Fit] >>");
-        var (window, view, path) = await Shown(Write(objects));
+        var (window, view, path) = await Shown(TestPdfs.Write(objects));
 
         var tree = view.FindControl<TreeView>("BookmarksTree")!;
         var intro = Assert.Single(tree.ItemsSource!.Cast<BookmarkItem>());
@@ -139,7 +123,7 @@ public class LinksAndFormsTests
         objects.Add($"<< {widget} /FT /Btn /T (Agree) /Rect [100 660 114 674] /AS /Off /AP << /N << /Yes 10 0 R /Off 10 0 R >> >> >>");
         objects.Add($"<< {widget} /FT /Ch /T (Fruit) /Opt [(Apple) (Pear)] /Rect [100 580 250 640] /DA (/Helv 10 Tf 0 g) >>");
         objects.Add("<< /Type /XObject /Subtype /Form /BBox [0 0 14 14] /Length 0 >>\nstream\n\nendstream");
-        var (window, view, path) = await Shown(Write(objects));
+        var (window, view, path) = await Shown(TestPdfs.Write(objects));
         Assert.True(view.FindControl<Border>("FormBar")!.IsVisible);
 
         Click(window, await At(window, view, 0, 200, 710));

@@ -10,6 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CalraRix.Keen.Desktop;
+using CalraRix.Pdf.Core.Tests;
 using CalraRix.Pdf.Core.Editing;
 using CalraRix.Pdf.Viewer;
 using SkiaSharp;
@@ -37,21 +38,9 @@ public class MarkupAndSavingTests
             $"<< /Length {text.Length} >>\nstream\n{text}\nendstream",
         };
         if (signed) objects.Add("<< /Type /Sig /ByteRange [0 10 20 10] /Contents <00> >>");
-        var pdf = new StringBuilder("%PDF-1.7\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.Latin1.GetBytes(pdf.ToString());
+        return TestPdfs.Write(objects);
     }
 
-    /// <summary>Drags across a line of text, from just before its first letter to past its last.</summary>
     /// <summary>Drags across a line of text, from just before its first letter to past its last; again until the
     /// page's text has come back from the helper after an edit and there is something selected.</summary>
     private static async Task Select(Window window, PdfView view, double y)
