@@ -1,6 +1,6 @@
 namespace CalraRix.Pdf.Rendering.Helper;
 
-using System.Runtime.InteropServices;
+using CalraRix.Pdf.Rendering.Printing;
 
 /// <summary>
 /// The helper's own side: the program started as <c>--pdf-helper</c>. It closes its files and
@@ -159,9 +159,7 @@ public static class HelperHost
                 break;
 
             case PipeOp.FileStats:
-                var pdf = from.ReadBytes();
-                to.Write((long)pdf.Length);
-                to.Write(PageCountOf(pdf, from.ReadOptional()));
+                to.Write(PageCountOf(from.ReadBytes(), from.ReadOptional()));
                 break;
 
             case PipeOp.Info:
@@ -279,23 +277,16 @@ public static class HelperHost
     /// <summary>The page count of a document, opened only for as long as it takes to count.</summary>
     static int PageCountOf(byte[] pdf, string? password)
     {
-        PdfiumNative.EnsureInitialised();
-        // Pinned while the document is open, because PDFium reads the bytes where they are.
-        var pin = GCHandle.Alloc(pdf, GCHandleType.Pinned);
         try
         {
-            var document = PdfiumNative.FPDF_LoadMemDocument64(pin.AddrOfPinnedObject(), (nuint)pdf.Length, password);
-            if (document == nint.Zero)
-            {
-                var why = PdfiumNative.FPDF_GetLastError();
-                throw why == PdfiumNative.FPDF_ERR_PASSWORD
-                    ? NeedsPassword(password)
-                    : new InvalidOperationException(PdfiumNative.WhyNotOpened(why));
-            }
-            try { return PdfiumNative.FPDF_GetPageCount(document); }
-            finally { PdfiumNative.FPDF_CloseDocument(document); }
+            using var source = new PdfPrintSource(pdf, password);
+            return source.PageCount;
         }
-        finally { pin.Free(); }
+        // The error is read straight after the failed open, as in Session.
+        catch (InvalidOperationException) when (PdfiumNative.FPDF_GetLastError() == PdfiumNative.FPDF_ERR_PASSWORD)
+        {
+            throw NeedsPassword(password);
+        }
     }
 
     /// <summary>The same words <see cref="PdfDocumentInfo.Read"/> uses for a missing or a wrong password.</summary>

@@ -109,7 +109,7 @@ public sealed class PdfHelper
         try
         {
             return await AboutFile(PipeOp.FileStats, pdf, password,
-                from => new FileStats(from.ReadInt64(), from.ReadInt32())).ConfigureAwait(false);
+                from => new FileStats(pdf.Length, from.ReadInt32())).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is HelperGaveUpException or InvalidOperationException)
         {
@@ -176,20 +176,19 @@ public sealed class PdfHelper
         session.Closed = true;
         var document = session.Document;
         bool last;
+        Worker? home;
         lock (_gate)
         {
+            home = document.Home;
             last = --document.Users <= 0;
             if (last && _documents.TryGetValue(document.Pdf, out var held) && held == document)
             {
                 _documents.Remove(document.Pdf);
-                if (document.Home is { } home) { home.Homes--; }
+                if (home is not null) { home.Homes--; }
             }
         }
-        // Only a worker that has run can have been sent the session.
-        foreach (var worker in _workers.Where(worker => worker.Started))
-        {
-            worker.Enqueue(new Closing(session.Id, last ? document.Id : null));
-        }
+        // A session's requests all go to its document's home, so only that worker can have opened it.
+        home?.Enqueue(new Closing(session.Id, last ? document.Id : null));
     }
 
     /// <summary>
@@ -211,12 +210,15 @@ public sealed class PdfHelper
                 to.WriteOptional(password!);
             },
             reply)
-        { Room = pdf.Length + Framing + (password is null ? 0 : System.Text.Encoding.UTF8.GetByteCount(password)) };
+        { Room = pdf.Length + RoomFor(password) };
         Worker worker;
         lock (_gate) { worker = Quietest(each => each.Waiting); }
         worker.Enqueue(asked);
         return asked.Answer;
     }
+
+    /// <summary>The pinned room a body carrying <paramref name="password"/> takes at most, its bytes aside.</summary>
+    static int RoomFor(string? password) => Framing + (password is null ? 0 : System.Text.Encoding.UTF8.GetByteCount(password));
 
     /// <summary>The worker with the least of something, the first of those tied.</summary>
     Worker Quietest(Func<Worker, int> load) => _workers.MinBy(load)!;
@@ -343,12 +345,6 @@ public sealed class PdfHelper
             get { lock (_queue) { return _queue.Count; } }
         }
 
-        /// <summary>Whether this worker has been given anything to do yet.</summary>
-        public bool Started
-        {
-            get { lock (_queue) { return _thread is not null; } }
-        }
-
         /// <summary>The running child's process id, 0 when none runs.</summary>
         internal int ChildId { get; private set; }
 
@@ -414,7 +410,7 @@ public sealed class PdfHelper
                             to.Write(document.Id);
                             to.Write(session.Scale);
                             to.WriteOptional(session.Password!);
-                        }, Framing + (session.Password is null ? 0 : System.Text.Encoding.UTF8.GetByteCount(session.Password)), secret: true);
+                        }, RoomFor(session.Password), secret: true);
                     }
                     document.RunningOn = this;
                 }
