@@ -82,16 +82,9 @@ public sealed class DocumentNavigation
     {
         if (Frame(target.PageObjectNumber) is not { } frame)
             return null;
-        // Which of the two coordinates runs down the shown page depends on the turn, as in MarkupPlacement.OnScreen.
-        double? y = frame.Quarters switch
-        {
-            1 => target.Left - frame.Left,
-            2 => target.Top - frame.Bottom,
-            3 => frame.Width - (target.Left - frame.Left),
-            _ => frame.Height - (target.Top - frame.Bottom),
-        };
-        double shownHeight = frame.Shown.Height;
-        return y is double down && shownHeight > 0 ? Math.Clamp(down / shownHeight, 0, 1) : null;
+        // Which of the two coordinates runs down the shown page depends on the turn; the other one is not used.
+        double? down = frame.Quarters % 2 == 1 ? target.Left : target.Top;
+        return down is null || frame.Shown.Height <= 0 ? null : Math.Clamp(frame.OnScreen(target.Left ?? 0, target.Top ?? 0).Y, 0, 1);
     }
 
     /// <summary>The page's link annotations that lead somewhere, each with its rectangle on the shown page.</summary>

@@ -50,14 +50,7 @@ internal static class AppendWriter
             written = DocumentEncryptor.Encrypted(changed, protection.Handler, protection.EncryptMetadata);
         }
 
-        var offsets = new SortedDictionary<int, long>();
-        foreach (var (number, obj) in written)
-        {
-            offsets[number] = serializer.Position;
-            serializer.WriteAscii($"{number} {obj.Generation} obj\n");
-            serializer.WriteObject(obj.Value);
-            serializer.WriteAscii("\nendobj\n");
-        }
+        var offsets = PdfWriter.WriteObjects(serializer, written);
 
         // Deleted objects are announced free with their generation raised, or the older sections would still
         // hand them out; object 0 heads the free list when there are any.

@@ -57,16 +57,7 @@ public sealed class PdfWriter
             objects = encrypted;
         }
 
-        var offsets = new SortedDictionary<int, long>();
-        foreach ((int number, PdfIndirectObject obj) in objects)
-        {
-            // Recorded before the "obj" line, since an xref offset points at the object number
-            // itself.
-            offsets[number] = serializer.Position;
-            serializer.WriteAscii($"{number} {obj.Generation} obj\n");
-            serializer.WriteObject(obj.Value);
-            serializer.WriteAscii("\nendobj\n");
-        }
+        var offsets = WriteObjects(serializer, objects);
 
         long xrefOffset = serializer.Position;
         serializer.WriteAscii("xref\n");
@@ -100,6 +91,22 @@ public sealed class PdfWriter
         serializer.WriteAscii("trailer\n");
         serializer.WriteObject(BuildTrailer(document, size, encryptNumber));
         serializer.WriteAscii("\nstartxref\n" + xrefOffset.ToString(CultureInfo.InvariantCulture) + "\n%%EOF\n");
+    }
+
+    /// <summary>Writes each object as <c>N G obj … endobj</c>, in the order given, and returns where each one begins.</summary>
+    internal static SortedDictionary<int, long> WriteObjects(PdfSerializer serializer, IReadOnlyDictionary<int, PdfIndirectObject> objects)
+    {
+        var offsets = new SortedDictionary<int, long>();
+        foreach ((int number, PdfIndirectObject obj) in objects)
+        {
+            // Recorded before the "obj" line, since an xref offset points at the object number
+            // itself.
+            offsets[number] = serializer.Position;
+            serializer.WriteAscii($"{number} {obj.Generation} obj\n");
+            serializer.WriteObject(obj.Value);
+            serializer.WriteAscii("\nendobj\n");
+        }
+        return offsets;
     }
 
     /// <remarks>
