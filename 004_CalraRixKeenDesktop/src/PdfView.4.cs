@@ -297,10 +297,6 @@ public partial class PdfView : UserControl
         PageLabel.Text = "Chosen. Ctrl+Z goes back to what was chosen.";
     }
 
-    // "Type something else…": a box over the list, typed in like a text field, whose text
-    // becomes the choice when it is kept.
-
-    void BeginTypingChoice(FormField field, FormWidget widget) => BeginTyping(field, widget);
     // Opens a text box over the writing area, typed straight into the way it will be
     // printed.
 

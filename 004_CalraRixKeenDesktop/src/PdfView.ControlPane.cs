@@ -191,7 +191,7 @@ public partial class PdfView
             // A separator only when there are options above it to part from.
             if (_choices.Items.Count > 0) _choices.Items.Add(new Separator());
             var other = new MenuItem { Header = "Type something else…" };
-            other.Click += (_, _) => BeginTypingChoice(field, widget);
+            other.Click += (_, _) => BeginTyping(field, widget);
             _choices.Items.Add(other);
         }
 

@@ -184,12 +184,6 @@ public partial class PdfView
         UpdateEditCommands();
     }
 
-    /// <summary>
-    /// Opens a document too large to edit lightly for editing after all, with the memory it needs up to half of this
-    /// computer's; the bar then says how that went.
-    /// </summary>
-    private Task TryEnterEdit(CancellationToken cancel) => EditAnyway();
-
     /// <summary>Keeps the unsaved work as a recovery copy, offered again if Keen stops before it is saved.</summary>
     private void KeepForRecovery()
     {
@@ -282,9 +276,7 @@ public partial class PdfView
             ScrollToPage(index);
             return;
         }
-        LayOutForPresenting();
-        // The relayout queues a scroll back to the reading place behind it; the page is shown after that.
-        Dispatcher.UIThread.Post(() => ShowPresentedPage(index), DispatcherPriority.Background);
+        LayOutForPresenting(index);
         ShowPresentHint();
     }
 }

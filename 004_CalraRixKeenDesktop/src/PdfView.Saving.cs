@@ -33,7 +33,7 @@ public partial class PdfView
         }
 
         // Only the file this document was read from is expected to be as it was read.
-        bool ownFile = _path is not null && TabOrder.IndexOfFile([_path], path) == 0;
+        bool ownFile = _path is not null && FileIdentity.Same(_path, path);
         byte[]? expectedOnDisk = ownFile && !replaceChanged ? _onDisk : null;
         bool checking = _settings.CheckSavesPageByPage && !unchecked_;
         string? password = _password;

@@ -105,7 +105,8 @@ public partial class PdfView : UserControl
         }, DispatcherPriority.Loaded);
     }
 
-    private void LayOutForPresenting()
+    /// <summary>Lays the pages out one to a screen, then shows <paramref name="page"/> alone.</summary>
+    private void LayOutForPresenting(int page)
     {
         if (Scroll == null)
         {
@@ -118,6 +119,8 @@ public partial class PdfView : UserControl
         PageGap = new Thickness(0, 0, 0, height);
         PagesList.Padding = new Thickness(0, height, 0, height);
         Relayout(true);
+        // The relayout queues a scroll back to the reading place behind it; the page is shown after that.
+        Dispatcher.UIThread.Post(() => ShowPresentedPage(page), DispatcherPriority.Background);
     }
 
     private void ShowPresentedPage(int index)
@@ -249,9 +252,7 @@ public partial class PdfView : UserControl
         // The current page is read before the relayout, because changing the gaps moves the
         // offsets that UpdateCurrentPage depends on.
         int current = _currentPage?.Index ?? 0;
-        LayOutForPresenting();
-        // As in GoToPage: the relayout queues a scroll back to the reading place, and the page is shown after it.
-        Dispatcher.UIThread.Post(() => ShowPresentedPage(current), DispatcherPriority.Background);
+        LayOutForPresenting(current);
     }
 
     public void SetSpread(PageSpread spread) => SetSpread(spread, true);

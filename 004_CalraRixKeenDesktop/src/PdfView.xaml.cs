@@ -181,7 +181,7 @@ public partial class PdfView
 
         try
         {
-            await TryEnterEdit(CancellationToken.None);
+            await EditAnyway();
             // The bar stays only if entering edit mode left no edit behind.
             HeavyBar.IsVisible = _edit is null;
         }
