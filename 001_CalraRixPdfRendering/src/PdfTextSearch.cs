@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Globalization;
 
 namespace CalraRix.Pdf.Rendering;
 
@@ -143,9 +144,12 @@ public static class PdfTextSearch
         var text = TextOf(characters);
         var hits = new List<SearchHit>();
         foreach (var start in MatchOffsets(text, query, options))
-            hits.Add(new SearchHit(pageIndex, start, query.Length,
-                PdfTextSelection.Rects(characters, start, query.Length, pageWidth, pageHeight, true),
-                SearchSnippet.Of(text, start, query.Length)));
+        {
+            var length = MatchLength(text, start, query, options);
+            hits.Add(new SearchHit(pageIndex, start, length,
+                PdfTextSelection.Rects(characters, start, length, pageWidth, pageHeight, true),
+                SearchSnippet.Of(text, start, length)));
+        }
         return hits;
     }
 
@@ -177,7 +181,7 @@ public static class PdfTextSearch
     {
         if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(query) || query.Length > text.Length)
             return Array.Empty<int>();
-        var mode = options.MatchCase ? StringComparison.CurrentCulture : StringComparison.CurrentCultureIgnoreCase;
+        var mode = options.MatchCase ? CompareOptions.None : CompareOptions.IgnoreCase;
         // A query whose first character is not a word character needs no boundary before it: with
         // whole-word set, "-x" still matches right after a letter.
         var headBoundary = options.WholeWord && IsWordChar(query[0]);
@@ -189,9 +193,10 @@ public static class PdfTextSearch
         {
             // Culture-aware IndexOf can treat ignorable characters as absent, so a hit's real span
             // in the text may differ from query.Length.
-            var at = text.IndexOf(query, from, mode);
-            if (at < 0) break;
-            var after = at + query.Length;
+            var found = CultureInfo.CurrentCulture.CompareInfo.IndexOf(text.AsSpan(from), query, mode, out var length);
+            if (found < 0) break;
+            var at = from + found;
+            var after = at + length;
             // A start at offset 0 or an end at the text's end counts as a boundary. Example: "cat"
             // in "cat_s" fails, since '_' continues the word.
             var whole = (!headBoundary || at == 0 || !IsWordChar(text[at - 1]))
@@ -206,4 +211,12 @@ public static class PdfTextSearch
 
     /// <summary>A character that continues a word - letter, digit, or underscore.</summary>
     private static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_';
+
+    /// <summary>The number of page-text characters the match at <paramref name="start"/> spans.</summary>
+    private static int MatchLength(string text, int start, string query, SearchOptions options)
+    {
+        var mode = options.MatchCase ? CompareOptions.None : CompareOptions.IgnoreCase;
+        return CultureInfo.CurrentCulture.CompareInfo.IsPrefix(text.AsSpan(start), query, mode, out var length)
+            ? length : query.Length;
+    }
 }
