@@ -48,6 +48,9 @@ internal sealed class XrefReader
                 break;
             }
 
+            // Objects named by newer revisions, before this section is read.
+            var known = new HashSet<int>(entries.Keys);
+
             // Casting truncates offsets above int.MaxValue, and the range check in ReadSectionAt
             // then rejects a negative result.
             PdfDictionary sectionTrailer = ReadSection((int)offset.Value, entries, boundaries);
@@ -62,7 +65,18 @@ internal sealed class XrefReader
             if (sectionTrailer.Get(new PdfName("XRefStm")) is PdfInteger hybridOffset &&
                 visited.Add(hybridOffset.Value))
             {
-                ReadSection((int)hybridOffset.Value, entries, boundaries);
+                var hybrid = new Dictionary<int, XrefEntry>();
+                ReadSection((int)hybridOffset.Value, hybrid, boundaries);
+
+                // The stream's rows replace free rows from this same section's classic table.
+                foreach ((int objectNumber, XrefEntry entry) in hybrid)
+                {
+                    if (!entries.TryGetValue(objectNumber, out XrefEntry existing) ||
+                        (existing.Type == XrefEntryType.Free && !known.Contains(objectNumber)))
+                    {
+                        entries[objectNumber] = entry;
+                    }
+                }
             }
 
             // A Prev that is missing or not an integer ends the walk.
