@@ -352,18 +352,22 @@ public sealed class PageEditor
         {
             if (!current.Skip(at).Take(objects.Count).SequenceEqual(objects)) continue;
             List<PdfReference> chosen = streams.Skip(at).Take(objects.Count).ToList();
+            PdfObject? before = page.Get(PdfName.Contents);
+            PdfObject after;
             if (chosen.Count == 1)
             {
-                // A single stream is written as a plain reference, not a one-element array. This
-                // change is not recorded, so it cannot be undone.
-                page.Set(PdfName.Contents, chosen[0]);
+                // A single stream is written as a plain reference, not a one-element array.
+                after = chosen[0];
             }
             else
             {
                 PdfArray array = new PdfArray();
                 foreach (PdfReference stream in chosen) array.Add(stream);
-                page.Set(PdfName.Contents, array);
+                after = array;
             }
+            Execute(new Command(
+                Do: () => page.Set(PdfName.Contents, after),
+                Undo: () => Restore(page, PdfName.Contents, before)));
             return true;
         }
         return false;
