@@ -68,10 +68,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Moves to the next or previous match, or searches first if
-    /// nothing has been found yet.</summary>
+    /// nothing has been found yet or the text or options have changed.</summary>
     private void StepSearch(bool forward)
     {
-        if (!View.HasSearchResults)
+        if (!View.HasSearchResults || View.SearchQuery != SearchBox.Text || View.SearchedWith != _searchOptions)
             View.Search(SearchBox.Text, _searchOptions);
         else
             View.StepSearch(forward);

@@ -57,6 +57,11 @@ public class SearchAndCopyTests
         Assert.Equal("2 of 3", window.View.SearchSummary);
         window.KeyPress(Key.Enter, RawInputModifiers.Shift, PhysicalKey.Enter, null);
         Assert.Equal("1 of 3", window.View.SearchSummary);
+        // A changed text is searched afresh by Shift+Enter too, not stepped through the old hits.
+        search.Text = "Page 2";
+        window.KeyPress(Key.Enter, RawInputModifiers.Shift, PhysicalKey.Enter, null);
+        await Until(() => window.View.SearchSummary == "1 of 1");
+        search.Text = "page";
         window.FindControl<MenuItem>("MatchCaseItem")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await Until(() => window.View.SearchSummary == "No matches");
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
