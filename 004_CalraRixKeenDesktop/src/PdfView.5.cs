@@ -272,7 +272,7 @@ namespace CalraRix.Keen.Desktop
             // The suggestion is the whole text line containing the caret, bounded by the nearest
             // line breaks on either side. When no break follows, the line runs to the end of the
             // text.
-            int start = text.LastIndexOfAny(['\r', '\n'], caret) + 1;
+            int start = caret == 0 ? 0 : text.LastIndexOfAny(['\r', '\n'], caret - 1) + 1;
             int end = text.IndexOfAny(['\r', '\n'], caret);
             // Runs of whitespace collapse to single spaces, so "  Chapter   2 " becomes "Chapter
             // 2".
