@@ -141,8 +141,8 @@ public partial class PdfView : UserControl
     {
         int current = _currentPage?.Index ?? 0;
         // Clamped so stepping past either end stays on the first or last page. On an empty
-        // document the upper bound is -1; ShowPresentedPage then rejects the index.
-        ShowPresentedPage(Math.Clamp(current + by, 0, _pages.Count - 1));
+        // document the upper bound is held at 0; ShowPresentedPage then rejects the index.
+        ShowPresentedPage(Math.Clamp(current + by, 0, Math.Max(0, _pages.Count - 1)));
     }
 
     private bool PresentingKey(KeyEventArgs e)
