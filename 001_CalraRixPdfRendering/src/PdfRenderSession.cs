@@ -216,7 +216,7 @@ public sealed class PdfRenderSession : IDisposable
         if (_pageText.TryGet(index, out string text))
         {
             IReadOnlyList<int> found = PdfTextSearch.MatchOffsets(text, query, options);
-            return found.Count == 0 ? Array.Empty<SearchHit>() : HitsAt(index, found, query.Length, text);
+            return found.Count == 0 ? Array.Empty<SearchHit>() : HitsAt(index, found, query, options, text);
         }
 
         IReadOnlyList<PlacedChar> characters = ReadCharacters(index);
@@ -229,11 +229,11 @@ public sealed class PdfRenderSession : IDisposable
         // Characters are cached only for pages with a match, so a search that misses costs only
         // the text budget.
         _characters.Add(index, characters, characters.Count);
-        return HitsAt(index, where, query.Length, read);
+        return HitsAt(index, where, query, options, read);
     }
 
     /// <summary>Each place found on a page, with the rectangles it covers and the text round it.</summary>
-    private IReadOnlyList<SearchHit> HitsAt(int index, IReadOnlyList<int> starts, int length, string text)
+    private IReadOnlyList<SearchHit> HitsAt(int index, IReadOnlyList<int> starts, string query, SearchOptions options, string text)
     {
         IReadOnlyList<PlacedChar> characters = CharactersOf(index);
         (double width, double height) = _pageSizes[index];
@@ -241,9 +241,12 @@ public sealed class PdfRenderSession : IDisposable
 
         List<SearchHit> hits = new(starts.Count);
         foreach (int start in starts)
+        {
+            int length = PdfTextSearch.MatchLength(text, start, query, options);
             hits.Add(new SearchHit(index, start, length,
                 PdfTextSelection.Rects(characters, start, length, width, height, true),
                 SearchSnippet.Of(text, start, length)));
+        }
         return hits;
     }
 

@@ -213,7 +213,7 @@ public static class PdfTextSearch
     private static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_';
 
     /// <summary>The number of page-text characters the match at <paramref name="start"/> spans.</summary>
-    private static int MatchLength(string text, int start, string query, SearchOptions options)
+    internal static int MatchLength(string text, int start, string query, SearchOptions options)
     {
         var mode = options.MatchCase ? CompareOptions.None : CompareOptions.IgnoreCase;
         return CultureInfo.CurrentCulture.CompareInfo.IsPrefix(text.AsSpan(start), query, mode, out var length)
