@@ -69,11 +69,11 @@ public static class NoteAppearance
     /// </summary>
     internal static PdfStream Callout(QuadPoint from, QuadPoint to, (double Left, double Bottom, double Right, double Top) box)
     {
-        var ink = $"{N(from.X)} {N(from.Y)}";
-        var dot = N(to.X) + " " + N(to.Y);
+        var start = $"{N(from.X)} {N(from.Y)}";
+        var end = N(to.X) + " " + N(to.Y);
         // The dot is drawn at the line's start point.
         var ops = $"q\n0.55 0.42 0.05 RG 0.55 0.42 0.05 rg 0.75 w 1 J\n" +
-                  $"{ink} m {dot} l S\n{Circle(from, 2.2)} f\nQ\n";
+                  $"{start} m {end} l S\n{Circle(from, 2.2)} f\nQ\n";
         var data = FlateFilter.Encode(Encoding.ASCII.GetBytes(ops));
         var stream = new PdfStream(data);
         stream.Set(PdfName.Type, new PdfName("XObject"));

@@ -1380,13 +1380,13 @@ public sealed class PageEditor
             {
                 if (_document.Resolve(optItem) is PdfArray pair && pair.Count >= 2)
                 {
-                    string? export0 = Decode(pair[0]);
-                    if (export0 is not null)
+                    string? export = Decode(pair[0]);
+                    if (export is not null)
                     {
-                        string? display1 = Decode(pair[1]);
+                        string? display = Decode(pair[1]);
                         // A two-element pair whose parts both decode gives export and display; any
                         // other array falls through and is tried as a bare option.
-                        if (display1 is not null) { options.Add((export0, display1)); continue; }
+                        if (display is not null) { options.Add((export, display)); continue; }
                     }
                 }
                 string? bare = Decode(optItem);

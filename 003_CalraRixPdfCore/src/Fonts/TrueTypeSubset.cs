@@ -135,18 +135,18 @@ internal static class TrueTypeSubset
         // header has no components.
         if (end - at < 10 || BinaryPrimitives.ReadInt16BigEndian(glyf.Slice(at)) >= 0) return found;
 
-        var go = at + 10;
-        while (go + 4 <= end)
+        var position = at + 10;
+        while (position + 4 <= end)
         {
-            var flags = BinaryPrimitives.ReadUInt16BigEndian(glyf.Slice(go));
-            found.Add(BinaryPrimitives.ReadUInt16BigEndian(glyf.Slice(go + 2)));
+            var flags = BinaryPrimitives.ReadUInt16BigEndian(glyf.Slice(position));
+            found.Add(BinaryPrimitives.ReadUInt16BigEndian(glyf.Slice(position + 2)));
             // Flag 0x0001 means the two arguments are 16-bit words, giving 4 bytes; otherwise they
             // are 2 bytes.
-            go += 4 + ((flags & 0x0001) != 0 ? 4 : 2);
+            position += 4 + ((flags & 0x0001) != 0 ? 4 : 2);
             // These are the scale forms: one value, x and y, or a 2x2 matrix, each value 2 bytes.
-            if ((flags & 0x0008) != 0) go += 2;
-            else if ((flags & 0x0040) != 0) go += 4;
-            else if ((flags & 0x0080) != 0) go += 8;
+            if ((flags & 0x0008) != 0) position += 2;
+            else if ((flags & 0x0040) != 0) position += 4;
+            else if ((flags & 0x0080) != 0) position += 8;
             // Flag 0x0020 (more components) is clear, so this was the last one.
             if ((flags & 0x0020) == 0) break;
         }

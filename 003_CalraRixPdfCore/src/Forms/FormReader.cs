@@ -240,9 +240,9 @@ public static class FormReader
             {
                 // A two-entry array gives both strings of an option; a bare string stands for both.
                 if (document.Resolve(item) is PdfArray pair && pair.Count >= 2
-                    && Single(pair[0]) is { } display && Single(pair[1]) is { } state)
+                    && Single(pair[0]) is { } export && Single(pair[1]) is { } display)
                 {
-                    options.Add(new FormOption(display, state));
+                    options.Add(new FormOption(export, display));
                 }
                 else if (Single(item) is { } label)
                 {
