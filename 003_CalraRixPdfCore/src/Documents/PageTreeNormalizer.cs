@@ -86,14 +86,13 @@ internal static class PageTreeNormalizer
 
         foreach (var (reference, page, inherited) in tree.Pages)
         {
-            var dictionary = page;
-            PushDown(dictionary, PdfName.MediaBox, inherited.MediaBox);
-            PushDown(dictionary, PdfName.CropBox, inherited.CropBox);
-            PushDown(dictionary, PdfName.Resources, inherited.Resources);
-            PushDown(dictionary, PdfName.Rotate, inherited.Rotate);
+            PushDown(page, PdfName.MediaBox, inherited.MediaBox);
+            PushDown(page, PdfName.CropBox, inherited.CropBox);
+            PushDown(page, PdfName.Resources, inherited.Resources);
+            PushDown(page, PdfName.Rotate, inherited.Rotate);
             // Parent is set after the push-down, so the inherited values are copied before any
             // link is rewritten.
-            dictionary.Set(PdfName.Parent, tree.RootReference);
+            page.Set(PdfName.Parent, tree.RootReference);
         }
 
         // Flatten the same node Read found via /Pages, not whatever document.Root returns now.

@@ -47,9 +47,8 @@ public sealed class TrueTypeFont
 
         // Cap height comes from sCapHeight at byte 88 of OS/2, which only version 2 and later
         // tables are long enough to hold; otherwise the ascent stands in.
-        int os2 = _tables.ContainsKey("OS/2") && Table("OS/2").Length >= 90
+        CapHeight = _tables.ContainsKey("OS/2") && Table("OS/2").Length >= 90
             ? BinaryPrimitives.ReadInt16BigEndian(Table("OS/2")[88..]) : Ascent;
-        CapHeight = os2;
 
         _glyphFor = ReadCmap();
     }

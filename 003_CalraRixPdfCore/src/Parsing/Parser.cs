@@ -195,10 +195,9 @@ internal sealed class Parser
             var third = _lexer.ReadToken();
             if (third.Type == TokenType.Keyword && third.Text == "R")
             {
-                var referenced = first.IntegerValue;
                 // An object number outside the int range turns the reference into null instead of
                 // an error.
-                return referenced is < int.MinValue or > int.MaxValue
+                return first.IntegerValue is < int.MinValue or > int.MaxValue
                     ? PdfNull.Instance
                     : new PdfReference((int)first.IntegerValue, (int)second.IntegerValue);
             }
