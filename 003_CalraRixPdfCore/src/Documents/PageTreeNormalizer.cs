@@ -101,7 +101,7 @@ internal static class PageTreeNormalizer
         tree.RootNode.Remove(PdfName.Resources);
         tree.RootNode.Remove(PdfName.Rotate);
         // Page order is the depth-first, left-to-right order produced by Walk.
-        var kids = new PdfArray(tree.Pages.Select(page => (PdfObject)page.Reference));
+        var kids = new PdfArray(tree.Pages.Select(page => page.Reference));
         tree.RootNode.Set(PdfName.Kids, kids);
         // The count comes from the pages actually found, not from any declared /Count.
         tree.RootNode.Set(PdfName.Count, new PdfInteger(tree.Pages.Count));

@@ -1103,7 +1103,7 @@ public sealed class PdfDocument
                     {
                         // The stream is rebuilt with the same dictionary and exactly the declared
                         // number of bytes from the file.
-                        owner.Value = new PdfStream((PdfDictionary)searched.Stream,
+                        owner.Value = new PdfStream(searched.Stream,
                             data.AsSpan(searched.DataStart, (int)length.Value).ToArray());
                     }
                     else

@@ -1400,7 +1400,7 @@ public sealed class PageEditor
         {
             0 => new PdfString(Array.Empty<byte>(), PdfStringForm.Literal),
             1 => TextString(chosen[0]),
-            _ => new PdfArray(chosen.Select(c => (PdfObject)TextString(c)).ToArray()),
+            _ => new PdfArray(chosen.Select(c => TextString(c)).ToArray()),
         };
 
         // A chosen value with no matching export in /Opt gives -1 and is dropped; the rest are
@@ -1410,7 +1410,7 @@ public sealed class PageEditor
         // indexes that describe an earlier value.
         PdfArray? indexes = combo || selected.Count == 0
             ? null
-            : new PdfArray(selected.Select(i => (PdfObject)new PdfInteger(i)).ToArray());
+            : new PdfArray(selected.Select(i => new PdfInteger(i)).ToArray());
 
         XfaChange? xfa = XfaFor(fieldNumber, list: !combo && (flags & (1 << 21)) != 0,
             values: (_, _, _, _) => chosen.ToArray());
