@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using CalraRix.Pdf.Core.Cos;
+using CalraRix.Pdf.Core.Parsing;
 using CalraRix.Pdf.Core.Writing;
 
 namespace CalraRix.Pdf.Core.Documents;
@@ -185,7 +186,7 @@ internal sealed class AppendBasis
     private static bool StartsWith(byte[] file, long at, string keyword)
     {
         // Whitespace after the startxref offset is skipped before the keyword is compared.
-        while (at < file.Length && file[at] is 0x20 or 0x09 or 0x0D or 0x0A)
+        while (at < file.Length && file[at] is PdfCharacters.Space or PdfCharacters.Tab or PdfCharacters.CarriageReturn or PdfCharacters.LineFeed)
         {
             at++;
         }

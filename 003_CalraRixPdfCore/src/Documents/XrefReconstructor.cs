@@ -90,7 +90,7 @@ internal static class XrefReconstructor
                 }
 
                 // Valid object numbers are 1 to 8,388,607, that is 2^23 - 1.
-                if (written < 1 || written > (1 << 23) - 1)
+                if (written < 1 || written > PdfDocument.MaxObjectNumber)
                 {
                     throw PdfDocument.ImpossibleObjectNumber(written);
                 }

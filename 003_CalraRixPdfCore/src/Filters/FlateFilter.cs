@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using CalraRix.Pdf.Core.Parsing;
 
 namespace CalraRix.Pdf.Core.Filters;
 
@@ -156,7 +157,7 @@ internal sealed class InflateSink(long limit, DecodeBudget? budget, bool keep, b
         foreach (var ch in chunk)
         {
             // These are the PDF white-space bytes.
-            var wordEnded = ch is 0 or 9 or 10 or 12 or 13 or 32;
+            var wordEnded = ch is PdfCharacters.Nul or PdfCharacters.Tab or PdfCharacters.LineFeed or PdfCharacters.FormFeed or PdfCharacters.CarriageReturn or PdfCharacters.Space;
             var wordStarts = ch is (byte)'<' or (byte)'[';
             if (wordStarts) found++;                     // a dictionary or an array
             var inWord = !wordEnded && !wordStarts && ch is not ((byte)'(' or (byte)')' or (byte)'>' or (byte)']' or (byte)'{' or (byte)'}');

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using CalraRix.Pdf.Core.Cos;
+using CalraRix.Pdf.Core.Parsing;
 
 namespace CalraRix.Pdf.Core.Writing;
 
@@ -126,7 +127,7 @@ internal sealed class PdfSerializer(Stream output)
                     break;
                 // A bare carriage return inside a literal string is read back as a line feed, so
                 // it is escaped to keep the byte exactly.
-                case 13:
+                case PdfCharacters.CarriageReturn:
                     WriteAscii("\\r");
                     break;
                 default:
