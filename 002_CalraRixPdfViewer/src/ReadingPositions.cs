@@ -94,7 +94,7 @@ public static class ReadingPositions
     }
 
     /// <summary>
-    /// The places whose file still exists, as <paramref name="exists"/> decides (#110).
+    /// The places whose file still exists, as <paramref name="exists"/> decides.
     /// </summary>
     public static IReadOnlyList<RememberedPlace> PruneMissing(
         IReadOnlyList<RememberedPlace> places, Func<string, bool> exists)

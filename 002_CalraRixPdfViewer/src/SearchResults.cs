@@ -30,7 +30,7 @@ public sealed class SearchResultItem
         new(ordinal, hit.PageIndex, hit.Snippet.Before ?? string.Empty, hit.Snippet.Match ?? string.Empty, hit.Snippet.After ?? string.Empty);
 
     /// <summary>A match given only by its offset and length in the page's text, so its
-    /// context is cut here (#121).</summary>
+    /// context is cut here.</summary>
     public static SearchResultItem For(int ordinal, int pageIndex, string pageText, int start, int length)
     {
         var snippet = SearchSnippet.Of(pageText, start, length);
@@ -93,7 +93,7 @@ public sealed class SearchResults
     }
 
     /// <summary>Steps to any hit, for the result that was asked for rather than the next one along
-    /// (#121) — double click on a row must show that row.</summary>
+    /// — double click on a row must show that row.</summary>
     public bool MoveTo(int index)
     {
         if (index < 0 || index >= _hits.Count)

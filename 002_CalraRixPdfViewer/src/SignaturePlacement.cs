@@ -3,7 +3,7 @@ using CalraRix.Pdf.Core.Editing;
 namespace CalraRix.Pdf.Viewer;
 
 /// <summary>
-/// Where a signature stands, as the reader sees it (#128).
+/// Where a signature stands, as the reader sees it.
 ///
 /// <para>
 /// A place picked on the page as shown is carried back to the page's own

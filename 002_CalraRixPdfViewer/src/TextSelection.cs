@@ -38,7 +38,7 @@ public sealed record TextSelection(TextPoint Anchor, TextPoint Focus)
 
     /// <summary>
     /// The slice of a page's text this selection covers, as an offset and a length. A page the
-    /// selection does not reach is an empty slice rather than a null (#121).
+    /// selection does not reach is an empty slice rather than a null.
     /// </summary>
     public (int Start, int Length) RangeOn(int page, int charactersOnPage)
     {

@@ -16,7 +16,7 @@ public enum ZoomMode
 
 /// <summary>
 /// Zoom as the reader thinks of it — a percentage of a PDF point's true size (1/72 inch) — rather than a bare
-/// scale factor (#85). Keeps a fit mode, so the page refits instead of staying where it was, and clamps
+/// scale factor. Keeps a fit mode, so the page refits instead of staying where it was, and clamps
 /// zoom-in/out rather than letting it grow without bound.
 /// </summary>
 public sealed class ZoomModel
