@@ -234,8 +234,7 @@ internal static class HelperSandbox
         // Needs exactly two levels of parent names. A self-contained layout returns null here.
         var shared = framework?.Parent;
         if (framework?.Name != "Microsoft.NETCore.App" || shared?.Name != "shared") { return null; }
-        string? dotnetRoot = shared.Parent?.FullName;
-        return dotnetRoot;
+        return shared.Parent?.FullName;
     }
 
     // A path that cannot be opened is simply left out.

@@ -305,7 +305,7 @@ public sealed class RemoteSession : IDisposable
                 to.Write(start);
                 to.Write(length);
             },
-            from => (IReadOnlyList<TextRect>)HelperWire.ReadRects(from));
+            from => HelperWire.ReadRects(from));
 
     public Task<string> TextUnderAsync(int page, IReadOnlyList<TextRect> areas) =>
         Ask(HelperPriority.Now, page,
