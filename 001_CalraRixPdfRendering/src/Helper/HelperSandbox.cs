@@ -161,12 +161,9 @@ internal static class HelperSandbox
         var version = syscall(SYS_landlock_create_ruleset, 0, 0, LANDLOCK_CREATE_RULESET_VERSION);
         // Below 1 is an error, meaning Landlock is unsupported or turned off.
         if (version < 1) { return false; }
-        ulong everythingBeforeRefer = AccessExecute | AccessWriteFile | AccessReadFile | AccessReadDir |
-            AccessRemoveDir | AccessRemoveFile | AccessMakeChar | AccessMakeDir | AccessMakeReg |
-            AccessMakeSock | AccessMakeFifo | AccessMakeBlock | AccessMakeSym;
         // A right is only handled if the kernel knows it. Naming an unknown bit makes ruleset
         // creation fail.
-        var handled = everythingBeforeRefer | (version >= 2 ? AccessRefer : 0UL) |
+        var handled = EverythingBeforeRefer | (version >= 2 ? AccessRefer : 0UL) |
             (version >= 3 ? AccessTruncate : 0UL);
         var attribute = new RulesetAttr { HandledAccessFs = handled };
         // Older kernels reject the 16-byte form that includes the network field, so they get only
@@ -247,9 +244,9 @@ internal static class HelperSandbox
         try
         {
             // Reading a directory's entries can only be granted on a directory.
-            var rights = (ulong)(Directory.Exists(path)
-                ? AccessReadFile | AccessReadDir | AccessExecute
-                : AccessReadFile | AccessExecute);
+            var rights = Directory.Exists(path)
+                ? Reading
+                : AccessReadFile | AccessExecute;
             var attribute = new PathBeneathAttr { AllowedAccess = rights, ParentFd = descriptor };
             // The result is ignored, so a rule the kernel rejects just leaves that path out.
             syscall(SYS_landlock_add_rule, ruleset, LANDLOCK_RULE_PATH_BENEATH, (ulong)(&attribute), 0UL);
@@ -406,14 +403,14 @@ internal static class HelperSandbox
         AccessMakeSock = 1 << 9, AccessMakeFifo = 1 << 10, AccessMakeBlock = 1 << 11,
         AccessMakeSym = 1 << 12, AccessRefer = 1 << 13, AccessTruncate = 1 << 14;
     /// <summary>
-    /// Matches the local value built in RestrictFiles.
+    /// Every filesystem right the kernel knew before REFER.
     /// </summary>
     const ulong EverythingBeforeRefer = AccessExecute | AccessWriteFile | AccessReadFile |
         AccessReadDir | AccessRemoveDir | AccessRemoveFile | AccessMakeChar | AccessMakeDir |
         AccessMakeReg | AccessMakeSock | AccessMakeFifo | AccessMakeBlock | AccessMakeSym;
 
     /// <summary>
-    /// Matches the rights given to directories in AllowReading.
+    /// The rights given to directories in AllowReading.
     /// </summary>
     const ulong Reading = AccessReadFile | AccessReadDir | AccessExecute;
 

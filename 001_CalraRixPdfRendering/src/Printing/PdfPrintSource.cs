@@ -10,8 +10,6 @@ namespace CalraRix.Pdf.Rendering.Printing;
 public sealed class PdfPrintSource : IDisposable
 {
     private const uint PrintPermission = 4;
-    private const int RenderAnnotations = 0x01;
-    private const int RenderForPrinting = 0x800;
 
     private GCHandle _bytes;
     private nint _document;
@@ -71,7 +69,7 @@ public sealed class PdfPrintSource : IDisposable
         {
             // Turned asks the engine for a quarter turn when placing the page.
             PdfiumNative.FPDF_RenderPage(hdc, page, at.X, at.Y, at.Width, at.Height, at.Turned ? 1 : 0,
-                RenderForPrinting | RenderAnnotations);
+                PdfiumNative.FPDF_PRINTING | PdfiumNative.FPDF_ANNOT);
         }
         finally
         {
