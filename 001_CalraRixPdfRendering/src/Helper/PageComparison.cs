@@ -78,7 +78,7 @@ public static class SavedCopyCheck
 
         try
         {
-            (int Pages, bool Protected) info;
+            (int Pages, bool AllowsCopying) info;
             int savedPages;
 
             try

@@ -139,8 +139,8 @@ public sealed class RemoteSession : IDisposable
     /// </summary>
     internal bool Closed { get; set; }
 
-    /// <summary>Page count, and whether it needed a password the session was not given.</summary>
-    public Task<(int Pages, bool NeedsPassword)> InfoAsync() =>
+    /// <summary>Page count, and whether the document allows its text to be copied.</summary>
+    public Task<(int Pages, bool AllowsCopying)> InfoAsync() =>
         Ask(HelperPriority.Now, -1,
             to =>
             {
