@@ -345,7 +345,7 @@ public sealed class PageRenderer : IDisposable
         if (!Has(page)) return string.Empty;
         return Soon(_text!.TextInAsync(page, start, length), string.Empty, _patience);
     }
-    public (int Start, int End) WordAt(int page, int caret)
+    public (int Start, int Length) WordAt(int page, int caret)
     {
         if (!Has(page)) return (0, 0);
         return Soon(_text!.WordAtAsync(page, caret), (0, 0), _patience);
