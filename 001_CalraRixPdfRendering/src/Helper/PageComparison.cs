@@ -149,13 +149,13 @@ public static class SavedCopyCheck
                     var annotations = !mapped.AnnotationsChanged;
 
                     // The page the edits were made from, against what it was held to.
-                    var source_ = await Draw(source, mapped.Page, annotations).ConfigureAwait(false);
+                    var sourceDraw = await Draw(source, mapped.Page, annotations).ConfigureAwait(false);
                     // The original is drawn at mapped.Page and the held copy at this page, so a
                     // page that moved in the file is still compared with where it came from.
-                    var heldDraw_ = await Draw(heldSession, page, annotations).ConfigureAwait(false);
+                    var heldDraw = await Draw(heldSession, page, annotations).ConfigureAwait(false);
                     // Same treats two failed draws as equal, so a page that could be drawn in
                     // neither copy is not reported.
-                    if (!Same(source_, heldDraw_))
+                    if (!Same(sourceDraw, heldDraw))
                     {
                         // A difference counts only if it holds when both are drawn again, each in a
                         // session of its own.
@@ -199,9 +199,9 @@ public static class SavedCopyCheck
 
                 // A page with nothing said about it is held to `shown` itself.
                 var heldToShown = await Draw(before, page).ConfigureAwait(false);
-                var writtenTo_ = await Draw(after, page).ConfigureAwait(false);
+                var savedDraw = await Draw(after, page).ConfigureAwait(false);
 
-                if (!Same(heldToShown, writtenTo_))
+                if (!Same(heldToShown, savedDraw))
                 {
                     // Same second look as above.
                     if (!await SameOnTheirOwn(
