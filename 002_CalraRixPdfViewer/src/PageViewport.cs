@@ -77,10 +77,10 @@ public static class PageViewport
         if (pages.Count == 0) return;
         var page  = Math.Clamp(place.Page, 0, pages.Count - 1);
         var frac  = Math.Clamp(place.Fraction, 0, 1);
-        var image = PageRows.RowHeight(pages, page, spread);
+        var rowHeight = PageRows.RowHeight(pages, page, spread);
         // A negative top puts the page partly above the viewport: fraction 0.25 of a 800-high row
         // places its top at −200.
-        ScrollTo(list, scroll, page, pageTopAt: -frac * image, spread);
+        ScrollTo(list, scroll, page, pageTopAt: -frac * rowHeight, spread);
     }
     
     /// <summary>
