@@ -201,21 +201,21 @@ public static class PdfTextSelection
             return (top, bottom);
         }
 
-        var through = top;
+        var above = top;
         var below = bottom;
 
         // Walking outward stops at the first refused character, so a lone tall glyph further on
         // never widens the line.
-        for (var i = first - 1; i >= 0 && Absorb(characters[i], own, ref through, ref below); i--)
+        for (var i = first - 1; i >= 0 && Absorb(characters[i], own, ref above, ref below); i--)
         {
         }
 
-        for (var i = last + 1; i < characters.Count && Absorb(characters[i], own, ref through, ref below); i++)
+        for (var i = last + 1; i < characters.Count && Absorb(characters[i], own, ref above, ref below); i++)
         {
         }
 
         // What was absorbed above or below is added back on both sides alike.
-        var growth = Math.Max(top - through, below - bottom);
+        var growth = Math.Max(top - above, below - bottom);
 
         return (top - growth, bottom + growth);
     }
