@@ -116,7 +116,7 @@ internal static class PdfiumNative
     {
         2 => "the file could not be read.",
         3 => "the file is damaged or is not a PDF.",
-        4 => "it needs a password.",
+        FPDF_ERR_PASSWORD => "it needs a password.",
         5 => "it is protected in a way Keen cannot read.",
         _ => "the file could not be read as a PDF."
     };
