@@ -11,7 +11,7 @@ public enum AppTheme
     System,
 
     /// <summary>
-    /// Always light, whatever |Windows| says.
+    /// Always light, whatever Windows says.
     /// </summary>
     Light,
 

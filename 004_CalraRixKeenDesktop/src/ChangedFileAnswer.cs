@@ -1,7 +1,7 @@
 namespace CalraRix.Keen.Desktop;
 
 /// <summary>
-/// What the person did when Keen asked about a |changed_on_disk| file.
+/// What the person did when Keen asked about a file changed on disk.
 /// </summary>
 public enum ChangedFileAnswer
 {
@@ -12,7 +12,7 @@ public enum ChangedFileAnswer
     Cancel,
 
     /// <summary>
-    /// Write the file, overwriting what is there. Only |ipc-12| may choose this.
+    /// Write the file, overwriting what is there.
     /// </summary>
     Replace,
 

@@ -6,7 +6,7 @@ namespace CalraRix.Keen.Desktop;
 public enum CombineOpen
 {
     /// <summary>
-    /// Opened and read. It may still be listed as damaged — that is for |combine_repair| to
+    /// Opened and read. It may still be listed as damaged — that is for repairing to
     /// carry on with, not a reason to refuse the file.
     /// </summary>
     Added,

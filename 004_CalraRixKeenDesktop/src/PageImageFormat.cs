@@ -1,7 +1,7 @@
 namespace CalraRix.Keen.Desktop;
 
 /// <summary>
-/// The two formats a page can be turned into (|convert-2|).
+/// The two formats a page can be turned into.
 /// </summary>
 public enum PageImageFormat
 {

@@ -21,28 +21,28 @@ public enum SaveRefusal
     ReadOnly,
 
     /// <summary>
-    /// The file's permissions cannot be kept exactly. A stricter kind of |read_only| — the
+    /// The file's permissions cannot be kept exactly. A stricter kind of read-only — the
     /// person has to ask to be allowed past this, name by name.
     /// </summary>
     PermissionsNotKept,
 
     /// <summary>
-    /// Known open somewhere else (|ipc-12|).
+    /// Known open somewhere else.
     /// </summary>
     OpenElsewhere,
 
     /// <summary>
-    /// The file's size or timestamp no longer matches what Keen wrote (|save-15|). Only
-    /// |ipc-12| confirming finds this out in full — the person's own actions are checked first.
+    /// The file's size or timestamp no longer matches what Keen wrote. Only
+    /// confirming finds this out in full — the person's own actions are checked first.
     /// The file is never written, and never quietly taken over, while anything else has the
     /// right to it.
     /// </summary>
     ChangedOnDisk,
 
     /// <summary>
-    /// There is nothing at the path any more (|save-16|). Whether deleting is permitted is a
+    /// There is nothing at the path any more. Whether deleting is permitted is a
     /// capability anyway, so no named way past is offered here — the saved and open state is
-    /// left exactly as it was. Only |ipc-12| confirming finds this out in full.
+    /// left exactly as it was. Only confirming finds this out in full.
     /// </summary>
     MissingOnDisk,
 }

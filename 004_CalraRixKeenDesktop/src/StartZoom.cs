@@ -6,17 +6,17 @@ namespace CalraRix.Keen.Desktop;
 public enum StartZoom
 {
     /// <summary>
-    /// The whole width (|zoom-3|). What |layout-17| keeps on unless the person has changed it.
+    /// The whole width. What Keen keeps on unless the person has changed it.
     /// </summary>
     PageWidth,
 
     /// <summary>
-    /// The whole page, width and height (|zoom-6|).
+    /// The whole page, width and height.
     /// </summary>
     WholePage,
 
     /// <summary>
-    /// 100% (|zoom-7|).
+    /// 100%.
     /// </summary>
     ActualSize,
 }

@@ -1,15 +1,15 @@
 namespace CalraRix.Keen.Desktop;
 
 /// <summary>
-/// What closing a page amounts to when its edits have not been saved (|close-18| to
-/// |close-22|). The decision is asked of, never taken by the close function itself — that
+/// What closing a page amounts to when its edits have not been saved.
+/// The decision is asked of, never taken by the close function itself — that
 /// function is told which one this is.
 /// </summary>
 public enum UnsavedChoice
 {
     /// <summary>
-    /// Save the file first, then close it. Keen itself writes the save (|close-22|), if the
-    /// file can be saved (|save| section).
+    /// Save the file first, then close it. Keen itself writes the save, if the
+    /// file can be saved.
     /// </summary>
     Save,
 
@@ -20,7 +20,7 @@ public enum UnsavedChoice
 
     /// <summary>
     /// Do nothing — the page stays open exactly as it is, and no block is asked for any
-    /// longer (|close-21|).
+    /// longer.
     /// </summary>
     Cancel,
 }
