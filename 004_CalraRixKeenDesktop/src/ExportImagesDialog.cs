@@ -66,7 +66,7 @@ internal static class ExportImagesDialog
             ItemsSource = PageImages.Resolutions.Select(r => $"{r} dpi").ToList(),
             SelectedIndex = Array.IndexOf(PageImages.Resolutions, dpi) is var found && found >= 0
                 ? found
-                : Array.IndexOf(PageImages.Resolutions, 150),
+                : Array.IndexOf(PageImages.Resolutions, PageImages.DefaultResolution),
             Width = 120,
         };
         var pixels = new TextBlock { Classes = { "subtle" }, VerticalAlignment = VerticalAlignment.Center };

@@ -497,7 +497,7 @@ public partial class MainWindow : Window
             var (pixelWidth, pixelHeight) = PageImages.PixelSize(sizes[p].Width, sizes[p].Height, request.Dpi);
             // Multiplied as long so that large pages at high dpi cannot overflow int. The whole
             // export is refused before any dialog or file, even if only one page is too big.
-            if ((long)pixelWidth * pixelHeight > 120_000_000L)
+            if ((long)pixelWidth * pixelHeight > PageImages.MaxPixels)
             {
                 view.Status = $"Not exported: page {p + 1} at {request.Dpi} dpi would be {pixelWidth:N0} × {pixelHeight:N0} pixels, " +
                               "too large to make. Choose a lower resolution.";

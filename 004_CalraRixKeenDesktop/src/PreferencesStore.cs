@@ -61,7 +61,7 @@ internal static class PreferencesStore
         // Only a resolution the export offers is taken back, so a hand-edited 151 becomes 150.
         var dpi = p.ImageResolution is { } v && PageImages.Resolutions.Contains(v)
             ? v
-            : 150;
+            : PageImages.DefaultResolution;
         return (format, dpi);
     }
 
