@@ -45,8 +45,7 @@ namespace CalraRix.Keen.Desktop
 
         private void BringTabIntoView(DocumentTab tab)
         {
-            var container = TabsList.ContainerFromItem(tab);
-            container?.BringIntoView();
+            TabsList.ContainerFromItem(tab)?.BringIntoView();
         }
 
         // ── Open menu ─────────────────────────────────────────────────────
