@@ -63,14 +63,14 @@ internal static class ErrorReport
         // The writer is disposed before the logs are added, so report.txt is complete and its
         // entry is closed before the next entry is created. UTF-8 is written without a byte order
         // mark.
-        using (var h = new StreamWriter(zip.CreateEntry("report.txt").Open(), new UTF8Encoding(false)))
+        using (var report = new StreamWriter(zip.CreateEntry("report.txt").Open(), new UTF8Encoding(false)))
         {
-            h.Write("Keen error report\n");
-            h.Write($"Made (UTC): {DateTime.UtcNow:O}\n");
-            h.Write(SystemFacts());
+            report.Write("Keen error report\n");
+            report.Write($"Made (UTC): {DateTime.UtcNow:O}\n");
+            report.Write(SystemFacts());
 
             if (logsDirectory is null)
-                h.Write("\nKeen had no folder for logs, so none are included.\n");
+                report.Write("\nKeen had no folder for logs, so none are included.\n");
         }
 
         // A folder that is set but does not exist yet gives a report with only report.txt.

@@ -168,11 +168,11 @@ internal static class ExportImagesDialog
             ? $"\"{existing[0]}\" is already in {System.IO.Path.GetFileName(folder)}."
             : $"{existing.Count} of these pictures are already in {System.IO.Path.GetFileName(folder)}, \"{existing[0]}\" among them.";
 
-        var emit = new Button { Content = "Replace", Padding = new Thickness(16, 6) };
+        var overwrite = new Button { Content = "Replace", Padding = new Thickness(16, 6) };
         // Cancel is the default as well as the cancel button, so Enter and Escape both leave the
         // pictures as they are.
         var cancel = new Button { Content = "Cancel", IsDefault = true, IsCancel = true, Padding = new Thickness(16, 6) };
-        emit.Click += (_, _) => { replace = true; dialog.Close(); };
+        overwrite.Click += (_, _) => { replace = true; dialog.Close(); };
         cancel.Click += (_, _) => dialog.Close();
 
         dialog.Content = new StackPanel
@@ -188,7 +188,7 @@ internal static class ExportImagesDialog
                     Orientation = Orientation.Horizontal,
                     HorizontalAlignment = HorizontalAlignment.Right,
                     Spacing = 8,
-                    Children = { emit, cancel },
+                    Children = { overwrite, cancel },
                 },
             },
         };

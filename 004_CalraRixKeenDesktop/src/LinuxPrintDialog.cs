@@ -48,7 +48,7 @@ internal static class LinuxPrintDialog
             Width = 120,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        var some = new RadioButton { Content = $"All pages ({pageCount})", GroupName = "pages", IsChecked = true };
+        var all = new RadioButton { Content = $"All pages ({pageCount})", GroupName = "pages", IsChecked = true };
         // currentPage is zero-based; people see it counted from one.
         var current = new RadioButton { Content = $"Current page ({currentPage + 1})", GroupName = "pages" };
         var pages = new RadioButton { Content = "Pages:", GroupName = "pages", VerticalAlignment = VerticalAlignment.Center };
@@ -128,7 +128,7 @@ internal static class LinuxPrintDialog
                     Spacing = 6,
                     Children =
                     {
-                        some,
+                        all,
                         current,
                         new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { pages, range } }
                     }
