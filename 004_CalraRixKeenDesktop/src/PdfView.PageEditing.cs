@@ -698,9 +698,9 @@ public partial class PdfView : UserControl
             PageViewport.ScrollTo(PagesList, Scroll, position.Page,
                 left - position.Fraction * _pages[position.Page].DisplayHeight, _spread);
         }
-        else if (keepPage.HasValue && _byObjectNumber.TryGetValue(keepPage.Value, out var kept2) && kept.Contains(keepPage.Value))
+        else if (keepPage.HasValue && _byObjectNumber.TryGetValue(keepPage.Value, out var keptItem) && kept.Contains(keepPage.Value))
         {
-            ScrollToPage(kept2.Index);
+            ScrollToPage(keptItem.Index);
         }
         else
         {

@@ -347,14 +347,14 @@ namespace CalraRix.Keen.Desktop;
                 position = at;
             else return;
             var page = position.Page;
-            var page_ = _pages[page];
-            if (page_ != _currentPage)
+            var item = _pages[page];
+            if (item != _currentPage)
             {
                 if (_currentPage is not null) _currentPage.IsCurrent = false;
-                page_.IsCurrent = true;
-                _currentPage = page_;
+                item.IsCurrent = true;
+                _currentPage = item;
                 // Only pages that have a thumbnail are scrolled into view in the rail.
-                if (page_.Index < _thumbs.Count) ThumbsList.ScrollIntoView(page_);
+                if (item.Index < _thumbs.Count) ThumbsList.ScrollIntoView(item);
             }
             PageLabel.Text = PagePositionText(page);
             ShowPagePosition();

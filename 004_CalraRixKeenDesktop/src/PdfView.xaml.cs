@@ -698,9 +698,9 @@ public partial class PdfView
         bool panWithPrimary = middleDown || e.KeyModifiers.HasFlag(KeyModifiers.Alt) || _tool == PointerTool.Hand;
 
         // A left press on page text starts a selection instead of a pan.
-        if (leftDown && !panWithPrimary && TryTextPointAt(e, onAPage: true, out TextPoint point0))
+        if (leftDown && !panWithPrimary && TryTextPointAt(e, onAPage: true, out TextPoint textPoint))
         {
-            StartSelecting(point0, e);
+            StartSelecting(textPoint, e);
             e.Handled = true;
             return;
         }
