@@ -568,7 +568,7 @@ public partial class PdfView : UserControl
         // often, one page at a time. It is expressed as a page and how far into
         // that page rather than as pixels.
         var left = (Scroll?.Viewport.Height ?? 0) / 2;
-        var anchor = Scroll == null ? (ReadingPosition?)null : PageViewport.At(PagesList, Scroll, _pages, left, _spread);
+        var anchor = Scroll == null ? null : PageViewport.At(PagesList, Scroll, _pages, left, _spread);
 
         _pdf = _edit.CurrentBytes();
         // The password is dropped when the edited copy is no longer saved protected, so later

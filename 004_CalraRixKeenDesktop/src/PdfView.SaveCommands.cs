@@ -119,7 +119,7 @@ namespace CalraRix.Keen.Desktop;
         {
             // Without an edit session there is nothing to save, so no picker is shown.
             if (_edit is null) return null;
-            var provider = ((TopLevel)Owner!).StorageProvider;
+            var provider = Owner!.StorageProvider;
             var options = new FilePickerSaveOptions
             {
                 Title = "Save PDF as",

@@ -299,7 +299,7 @@ public partial class PdfView
         {
             // Waits for the page measurement on the spot; a failure there or in preparing lands in
             // the catch and leaves nothing open.
-            document = Prepare(pdf, null, displayName, null, PdfHelper.Wait(PdfHelper.Shared.MeasureAsync(pdf, (string?)null), OnTheSpot), false);
+            document = Prepare(pdf, null, displayName, null, PdfHelper.Wait(PdfHelper.Shared.MeasureAsync(pdf, null), OnTheSpot), false);
         }
         catch (Exception ex)
         {
