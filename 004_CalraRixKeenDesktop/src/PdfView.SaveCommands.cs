@@ -340,12 +340,9 @@ namespace CalraRix.Keen.Desktop;
         private void UpdateCurrentPage()
         {
             if (Scroll is null || _pages.Count == 0) return;
-            ReadingPosition position;
             // The current page is taken as the one at the vertical middle of the viewport. If none
             // is found, the previous current page stays.
-            if (PageViewport.At(PagesList, Scroll, _pages, Scroll.Viewport.Height / 2, _spread) is { } at)
-                position = at;
-            else return;
+            if (PageViewport.At(PagesList, Scroll, _pages, Scroll.Viewport.Height / 2, _spread) is not { } position) return;
             var page = position.Page;
             var item = _pages[page];
             if (item != _currentPage)
