@@ -30,12 +30,12 @@ public partial class PdfView : UserControl
 
     private static readonly TimeSpan OnTheSpot = TimeSpan.FromSeconds(20);
     private static readonly MarkupColour NoteColour = new(1, 0.85, 0.2);
-    private static readonly Thickness ReadingGap = new(0, 0, 0, 16);
+    private static readonly Thickness ReadingGap = new(0, 0, 0, Gutter);
 
     public static readonly StyledProperty<Thickness> PageGapProperty =
         AvaloniaProperty.Register<PdfView, Thickness>("PageGap", ReadingGap);
 
-    private static readonly Thickness ReadingPadding = new(0, 16);
+    private static readonly Thickness ReadingPadding = new(0, Gutter);
 
     public PageSpread Spread => _spread;
 

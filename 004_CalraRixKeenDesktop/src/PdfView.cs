@@ -813,7 +813,7 @@ public partial class PdfView : UserControl
         double extent = Math.Max(0, ThumbScroll.Extent.Height - ThumbScroll.Viewport.Height);
         // Steps are held between -16 and half the band per tick, so scrolling speeds up toward the
         // edge but stays bounded.
-        double step = Math.Clamp(beyond, -32, RailEdgeBand) * 0.5;
+        double step = Math.Clamp(beyond, -RailEdgeBand, RailEdgeBand) * 0.5;
         double offset = Math.Clamp(ThumbScroll.Offset.Y + step, 0, extent);
         // Once the offset stops moving at either end, the drop target is not worked out again.
         if (Math.Abs(offset - ThumbScroll.Offset.Y) < 0.01)
