@@ -49,9 +49,9 @@ public partial class PdfView : UserControl
         // Pages go before the first selected index, or are appended after the last page when
         // nothing is selected.
         var at = selected.Count > 0 ? selected[0] : _pages.Count;
-        if (!_edit.TryInsert(source, at, out var note))
+        if (!_edit.TryInsert(source, at, out var reason))
         {
-            PageLabel.Text = $"Cannot insert {Path.GetFileName(file)}: {note}";
+            PageLabel.Text = $"Cannot insert {Path.GetFileName(file)}: {reason}";
             return;
         }
         SyncToEditedDocument();
