@@ -176,9 +176,9 @@ public partial class PdfView : UserControl
         Focus();
         if (e.ClickCount == 2)
         {
-            var (start, end) = _renderer.WordAt(at.Page, at.Index);
-            // An end of 0 means no word was found there, and the selection is cleared.
-            SetSelection(end > 0 ? TextSelection.Of(at.Page, start, end) : null);
+            var (start, length) = _renderer.WordAt(at.Page, at.Index);
+            // A length of 0 means no word was found there, and the selection is cleared.
+            SetSelection(length > 0 ? TextSelection.Of(at.Page, start, length) : null);
             return;
         }
 
