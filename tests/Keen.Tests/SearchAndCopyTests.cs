@@ -57,15 +57,18 @@ public class SearchAndCopyTests
         Assert.Equal("2 of 3", window.View.SearchSummary);
         window.KeyPress(Key.Enter, RawInputModifiers.Shift, PhysicalKey.Enter, null);
         Assert.Equal("1 of 3", window.View.SearchSummary);
-        // A changed text is searched afresh by Shift+Enter too, not stepped through the old hits.
-        search.Text = "Page 2";
-        window.KeyPress(Key.Enter, RawInputModifiers.Shift, PhysicalKey.Enter, null);
-        await Until(() => window.View.SearchSummary == "1 of 1");
-        search.Text = "page";
         window.FindControl<MenuItem>("MatchCaseItem")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await Until(() => window.View.SearchSummary == "No matches");
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.Equal("", window.View.SearchQuery);
+        // A changed text is searched afresh by Shift+Enter too, not stepped through the old hits.
+        search.Text = "Page 2";
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await Until(() => window.View.SearchSummary == "1 of 1");
+        search.Text = "Page 3";
+        window.KeyPress(Key.Enter, RawInputModifiers.Shift, PhysicalKey.Enter, null);
+        await Until(() => window.View.SearchQuery == "Page 3");
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
 
         // "Page 2" sits at the bottom left of the second page; the drag runs from its left to past
         // its end while the pill still has the keyboard.
