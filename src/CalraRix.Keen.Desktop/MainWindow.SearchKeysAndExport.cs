@@ -45,10 +45,7 @@ public partial class MainWindow : Window
                     // Enter steps to the next match only when neither the text nor the options
                     // have changed since the last search. Any change searches afresh, and results
                     // for an old query are never stepped through.
-                    if (View.SearchQuery == SearchBox.Text && View.SearchedWith == _searchOptions)
-                        StepSearch(forward: true);
-                    else
-                        View.Search(SearchBox.Text, _searchOptions);
+                    StepSearch(forward: true);
                     e.Handled = true;
                 }
                 break;
